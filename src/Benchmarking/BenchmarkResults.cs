@@ -1,0 +1,117 @@
+namespace Elvatra.Common.Benchmarking;
+
+using Elvatra.Common.Utility;
+using System.Collections.Immutable;
+
+public partial class BenchmarkResults
+{
+  private readonly string benchmarkName;
+
+  /// <summary>
+  /// One entry per kept batch; the count of this list is TotalCount.
+  /// </summary>
+  private readonly List<double> rawResults; // timespan ticks per each result - mostly raw data, but outliers omitted if PreprocessingParams allows it
+  /// <summary>
+  /// Min and max read the first and last entries, so this list is expected to be sorted ascending
+  /// and non-empty.
+  /// </summary>
+  private readonly List<double> processedResults;
+  private readonly double mean;
+  private readonly double standardDeviation;
+  private readonly double unitsPerTick;
+  private readonly string unit;
+
+  /// <summary>
+  /// Standard error of the mean: standard deviation divided by the square root of the sample count.
+  /// </summary>
+  private double StandardError => standardDeviation / Math.Sqrt(TotalCount);
+
+  /// <summary>
+  /// Despite the name, this value is in milliseconds, matching how Mean and StandardDeviation
+  /// convert.
+  /// </summary>
+  private double InterquartileRangeTicks => InterquartileRange.TotalMilliseconds;
+
+  private double MedianTicks => Median.TotalMilliseconds;
+
+  public int TotalCount => rawResults.Count;
+
+  public int CountExcludingOutliers => processedResults.Count;
+
+  public int OutlierCount => TotalCount - CountExcludingOutliers;
+
+  /// <summary>
+  /// Divides the standard error by the median rather than the mean; a zero median gives infinity or
+  /// NaN.
+  /// </summary>
+  public double RelativeStandardError => StandardError / MedianTicks;
+
+  /// <summary>
+  /// Zero mean yields infinity or NaN under double arithmetic.
+  /// </summary>
+  public double CoefficientOfVariation => standardDeviation / mean;
+
+  public TimeSpan Mean => TimeSpan.FromMilliseconds(mean);
+
+  public TimeSpan Median => GetNthPercentile(50);
+
+  /// <summary>
+  /// Difference between the 75th and 25th percentiles, the spread of the middle half of samples.
+  /// </summary>
+  public TimeSpan InterquartileRange => Quartile3 - Quartile1;
+
+  public TimeSpan StandardDeviation => TimeSpan.FromMilliseconds(standardDeviation);
+
+  public TimeSpan Quartile1 => GetNthPercentile(25);
+
+  public TimeSpan Quartile3 => GetNthPercentile(75);
+
+  public string MeanFormatted => $"{FormatAppropriatelyPreciseTimeSpanTicks(mean, mean, mean, "00")} {unit}";
+
+  public string MedianFormatted => $"{FormatAppropriatelyPreciseTimeSpanTicks(MedianTicks, MedianTicks, MedianTicks, "00")} {unit}";
+
+  public string StandardDeviationFormatted => $"{FormatAppropriatelyPreciseTimeSpanTicks(standardDeviation, standardDeviation, standardDeviation, "00")} {unit}";
+
+  public string CoefficientOfVariationFormatted => $"{FormatFraction(CoefficientOfVariation, "00")} ({StandardDeviationFormatted} for {MeanFormatted})";
+
+  /// <summary>
+  /// The standard error here is scaled by unitsPerTick without the precise formatting used
+  /// elsewhere.
+  /// </summary>
+  public string RelativeStandardErrorFormatted => $"{FormatFraction(RelativeStandardError, "00")} ({StandardError * unitsPerTick} {unit} for {MedianFormatted})";
+
+  public string Quartile1Formatted => $"{FormatAppropriatelyPreciseTimeSpanTicks(Quartile1.TotalMilliseconds, Quartile3.TotalMilliseconds, Quartile3.TotalMilliseconds, "00")} {unit}";
+
+  public string Quartile3Formatted => $"{FormatAppropriatelyPreciseTimeSpanTicks(Quartile3.TotalMilliseconds, Quartile3.TotalMilliseconds, Quartile3.TotalMilliseconds, "00")} {unit}";
+
+  public string MinFormatted => $"{FormatAppropriatelyPreciseTimeSpanTicks(processedResults[0], processedResults[^1], processedResults[^1], "00")} {unit}";
+
+  public string MaxFormatted => $"{FormatAppropriatelyPreciseTimeSpanTicks(processedResults[^1], processedResults[^1], processedResults[^1], "00")} {unit}";
+
+  public string InterquartileRangeFormatted => $"{FormatAppropriatelyPreciseTimeSpanTicks(InterquartileRangeTicks, InterquartileRangeTicks, InterquartileRangeTicks, "00")} {unit}";
+
+  /// <summary>
+  /// IQR expressed as a fraction of Q3, e.g. Q1 8 and Q3 10 give 0.2.
+  /// </summary>
+  public string InterquartileRangePercentageFormatted => $"{FormatFraction(InterquartileRange.TotalMilliseconds / Quartile3.TotalMilliseconds, "00")} ({InterquartileRangeFormatted} from {Quartile3Formatted})";
+
+  /// <summary>
+  /// Median with IQR as a spread that resists outliers, unlike mean with standard deviation.
+  /// </summary>
+  public string ShortSummary => $"{MedianFormatted} ± {InterquartileRangeFormatted}";
+
+  public string LongSummary
+  {
+    get
+    {
+      var sb = new System.Text.StringBuilder();
+      sb.AppendLine($"{benchmarkName}");
+      sb.AppendLine($"  n = {TotalCount}, mean ± StdDev = {MeanFormatted} ± {StandardDeviationFormatted}");
+      sb.AppendLine($"   Q1 = {Quartile1Formatted}, Median = {MedianFormatted}, Q3 = {Quartile3Formatted}");
+      sb.AppendLine($"   IQR = {InterquartileRangeFormatted} ({InterquartileRangePercentageFormatted})");
+      sb.AppendLine($"   min = {MinFormatted}, max = {MaxFormatted}");
+      sb.AppendLine($"   CV = {CoefficientOfVariationFormatted}, SE = {RelativeStandardErrorFormatted}");
+      return sb.ToString();
+    }
+  }
+}

@@ -1,0 +1,21 @@
+using System;
+using System.Diagnostics.CodeAnalysis;
+
+namespace Elvatra.Common.Data;
+
+/// <summary>
+/// Exception thrown when the row version of an object does not match the
+/// actual row version.
+/// </summary>
+public class RowVersionChangedException : Exception
+{
+	/// <summary>
+	/// Identifies the entity whose row version did not match, by type and integer key.
+	/// </summary>
+	readonly Type entityType;
+	readonly int primaryKey;
+
+	public Type EntityType => entityType;
+
+	public int PrimaryKey => primaryKey;
+}

@@ -1,0 +1,35 @@
+using System.Runtime.Serialization;
+
+namespace Elvatra.Common.Lookups;
+
+[DataContract]
+public abstract partial class LookupItem
+    : IComparable<LookupItem>
+{
+    private string? defaultDisplayName;
+    /// <summary>
+    /// RowVersionAsLong is the value that is serialized; RowVersion is abstract and is not marked
+    /// [DataMember].
+    /// </summary>
+    private long rowVersionAsLong;
+
+    public abstract int? PrimaryKey { get; }
+
+    protected abstract string GetDefaultDisplayName();
+
+    /// <summary>
+    /// An item with no primary key stands for the null entry in a lookup list.
+    /// </summary>
+    public bool IsNullValue
+        => PrimaryKey is null;
+
+    /// <summary>
+    /// Computed on first access and then cached, so later changes to the item do not update it.
+    /// </summary>
+    public string DefaultDisplayName => defaultDisplayName ?? (defaultDisplayName = GetDefaultDisplayName());
+
+    public abstract byte[] RowVersion { get; set; }
+
+    [DataMember]
+    public long RowVersionAsLong { get => rowVersionAsLong; set => rowVersionAsLong = value; }
+}

@@ -1,0 +1,40 @@
+using Elvatra.Common.Utility;
+using Elvatra.Common.DataTransfer;
+using Elvatra.Common.Tasks;
+using System.Diagnostics.CodeAnalysis;
+using System.Linq;
+
+namespace Elvatra.Common.Lookups;
+/// <summary>
+/// Return type from lookup refresh operations.
+/// </summary>
+public class LookupRefreshResult
+{
+	/// <summary>
+	/// Indicates the refresh was not completed because a connection could not be 
+	/// made, or proper validation did not occur.
+	/// </summary>
+	public static LookupRefreshResult CouldNotUpdate { get; }
+
+	/// <summary>
+	/// Indicates the refresh operation was able to confirm that the contents are
+	/// already up to date.
+	/// </summary>
+	public static LookupRefreshResult AlreadyUpToDate { get; }
+
+	/// <summary>
+	/// Indicates the refresh operation retrieved updates.
+	/// </summary>
+	public static LookupRefreshResult GotUpdates { get; }
+
+	/// <summary>
+	/// Gets a value indicating whether the refresh operation could complete, without
+	/// taking other inputs into account.
+	/// </summary>
+	public bool CouldUpdate { get; private set; }
+
+	/// <summary>
+	/// Gets a value indicating whether the content was actually modified.
+	/// </summary>
+	public bool WasUpdated { get; private set; }
+}

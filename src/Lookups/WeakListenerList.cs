@@ -1,0 +1,47 @@
+using Elvatra.Common.Utility;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics.CodeAnalysis;
+using System.Linq;
+
+namespace Elvatra.Common.Lookups;
+/// <summary>
+/// Mutable list of weak action listeners used for notifications.  This structure
+/// is a value type that should be passed by reference only.
+/// </summary>
+/// <remarks>
+/// <para>
+/// This is a list of 0 or more weak actions.  They are stored in a strong-reference
+/// list, and when the action listeners delegate is called, it makes a copy of the 
+/// list, walking through all values in turn.  
+/// 
+/// If an action has been collected, it's removed from the collection.  No other
+/// structure is allowed to remove items from the list.
+/// </para> 
+/// </remarks>
+readonly struct WeakListenerList
+{
+	/// <summary>
+	/// Holds strong references to WeakListener wrappers. The actions themselves stay weak and can
+	/// be collected.
+	/// </summary>
+	readonly List<WeakListener> weakListeners;
+
+	public int Count => weakListeners.Count;
+
+	/// <summary>
+	/// Wraps a weak reference so a listener never keeps the target of its action alive.
+	/// </summary>
+	sealed class WeakListener(WeakReference<Action> weakReference) : IWeakListener
+	{
+		public bool IsAlive
+		{
+			get
+			{
+				// Becomes false once the action's target has been collected, and that is the
+				// signal for removal.
+				return weakReference.TryGetTarget(out _);
+			}
+		}
+	}
+}

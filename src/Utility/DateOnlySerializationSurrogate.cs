@@ -1,0 +1,22 @@
+using System.Xml.Schema;
+using System.Xml.Serialization;
+
+namespace Elvatra.Common.Utility;
+
+/// <summary>
+///   Implements <see cref="IXmlSerializable"/> serialization for <see cref="DateOnly"/>
+///   to be used as a surrogate with <see cref="System.Runtime.Serialization.DataContractSerializer"/>.
+/// </summary>
+internal class DateOnlySerializationSurrogate : IXmlSerializable
+{
+   /// <summary>
+   /// "o" is the round-trip format, so a value read back equals the value written.
+   /// </summary>
+   private const string Format = "o";
+   private DateOnly dateOnly;
+
+   /// <summary>
+   /// Value is what the surrogate holds for the DateOnly being written or read.
+   /// </summary>
+   public DateOnly Value { get; private set; }
+}

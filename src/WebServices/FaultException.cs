@@ -1,0 +1,15 @@
+namespace Elvatra.Common.WebServices
+{
+    /// <summary>
+    /// Thrown when a service answers 400 with a serialized fault object.
+    /// </summary>
+    public class FaultException : Exception
+    {
+        private readonly object? faultDto;
+
+        /// <summary>
+        /// May be null if the fault body held a null value.
+        /// </summary>
+        public object? FaultDto => faultDto;
+    }
+}
