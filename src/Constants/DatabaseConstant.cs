@@ -1,4 +1,3 @@
-using Elvatra.Common.Conversion;
 using Elvatra.Common.Utility;
 using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;

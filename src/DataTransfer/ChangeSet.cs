@@ -1,8 +1,4 @@
-using Elvatra.Common.Conversion;
 using Elvatra.Common.Utility;
-using Elvatra.Common.Utility.Json;
-using Elvatra.Common.Utility.Properties;
-using Elvatra.Common.Utility.Xml;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,6 +1,5 @@
 using Elvatra.Common.Utility;
 using Elvatra.Common.DataTransfer;
-using Elvatra.Common.Tasks;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 

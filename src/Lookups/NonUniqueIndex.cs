@@ -1,5 +1,4 @@
 using Elvatra.Common.Utility;
-using Elvatra.Common.Utility.Forms;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -15,12 +15,50 @@ namespace Elvatra.Common.Utility
 
         internal bool IsLocked
         {
-            get;
+            get { return this.semaphore.CurrentCount == 0; }
+        }
+
+        public AsyncLock()
+        {
+            this.semaphore = new SemaphoreSlim(1, 1);
+            this.completedReleaserTask = Task.FromResult<IDisposable>(new Releaser(this));
+        }
+
+        /// <summary>
+        /// Waits until the lock is free and takes it; disposing the result gives it back.
+        /// </summary>
+        public Task<IDisposable> LockAsync(CancellationToken cancellationToken = default)
+        {
+            Task wait = this.semaphore.WaitAsync(cancellationToken);
+            if (wait.IsCompletedSuccessfully)
+                return this.completedReleaserTask;
+
+            return wait.ContinueWith(
+                (_, state) => (IDisposable)state,
+                this.completedReleaserTask.Result,
+                cancellationToken,
+                TaskContinuationOptions.ExecuteSynchronously | TaskContinuationOptions.OnlyOnRanToCompletion,
+                TaskScheduler.Default);
+        }
+
+        public void Dispose()
+        {
+            this.semaphore.Dispose();
         }
 
         private sealed partial class Releaser : IDisposable
         {
             private readonly AsyncLock toRelease;
+
+            internal Releaser(AsyncLock toRelease)
+            {
+                this.toRelease = toRelease;
+            }
+
+            public void Dispose()
+            {
+                this.toRelease.semaphore.Release();
+            }
         }
     }
 }

@@ -149,12 +149,12 @@ namespace Elvatra.Common.Utility
 
         private void trackedItem_PropertyChanged(object sender, PropertyChangedEventArgs args)
         {
+            // Any property change on the item may change the comparison, so the cached value is
+            // cleared before anyone is told; with TypeAlwaysRaisesPropertyChangedEvents set, this
+            // event is the only thing that refreshes HasChanges.
+            this.cachedHasChanges = null;
             this.OnPropertyChanged("HasChanges");
             this.OnPropertyChanged("Error");
-            // Any property change on the item may change the comparison, so the cached value is
-            // cleared here; with TypeAlwaysRaisesPropertyChangedEvents set, this event is the only
-            // thing that refreshes HasChanges.
-            this.cachedHasChanges = null;
             this.OnItemPropertyChanged(args);
         }
 

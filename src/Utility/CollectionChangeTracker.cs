@@ -165,8 +165,8 @@ public sealed class CollectionChangeTracker<T> : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Covers every item that has a PropertyChanged subscription: originals, both present and
-    /// deleted, plus new items. Attach and detach use it as one set.
+    /// Covers every tracked item: originals, both present and deleted, plus new items. Deleted
+    /// originals have no PropertyChanged subscription, so attaching skips them.
     /// </summary>
     private IEnumerable<T> AllTrackedItems => snapshots.Keys.Concat(newItems);
 
@@ -192,7 +192,7 @@ public sealed class CollectionChangeTracker<T> : INotifyPropertyChanged
         {
             items.CollectionChanged += items_CollectionChanged;
         }
-        foreach (var item in AllTrackedItems)
+        foreach (var item in AllTrackedItems.Except(deletedItems))
         {
             AttachToItemPropertyChanged(item);
         }
@@ -432,6 +432,7 @@ public sealed class CollectionChangeTracker<T> : INotifyPropertyChanged
                 {
                     // We detached from property changed when this item was deleted. Now that we're reattaching, we need to see
                     // if we need to recheck for modifications.
+                    AttachToItemPropertyChanged(item);
                     CheckForModificationsAndUpdateSets(item);
                 }
                 else

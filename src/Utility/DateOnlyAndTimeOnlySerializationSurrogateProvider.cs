@@ -15,4 +15,33 @@ internal class DateOnlyAndTimeOnlySerializationSurrogateProvider : ISerializatio
    private static readonly DateOnlyAndTimeOnlySerializationSurrogateProvider instance = new DateOnlyAndTimeOnlySerializationSurrogateProvider();
 
    public static DateOnlyAndTimeOnlySerializationSurrogateProvider Instance => instance;
+
+   public Type GetSurrogateType(Type type)
+   {
+      if (type == typeof(DateOnly))
+         return typeof(DateOnlySerializationSurrogate);
+      if (type == typeof(TimeOnly))
+         return typeof(TimeOnlySerializationSurrogate);
+      return type;
+   }
+
+   public object GetObjectToSerialize(object obj, Type targetType)
+   {
+      return obj switch
+      {
+         DateOnly dateOnly => new DateOnlySerializationSurrogate(dateOnly),
+         TimeOnly timeOnly => new TimeOnlySerializationSurrogate(timeOnly),
+         _ => obj,
+      };
+   }
+
+   public object GetDeserializedObject(object obj, Type targetType)
+   {
+      return obj switch
+      {
+         DateOnlySerializationSurrogate dateOnly => dateOnly.Value,
+         TimeOnlySerializationSurrogate timeOnly => timeOnly.Value,
+         _ => obj,
+      };
+   }
 }

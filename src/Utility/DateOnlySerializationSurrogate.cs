@@ -19,4 +19,25 @@ internal class DateOnlySerializationSurrogate : IXmlSerializable
    /// Value is what the surrogate holds for the DateOnly being written or read.
    /// </summary>
    public DateOnly Value { get; private set; }
+
+   public DateOnlySerializationSurrogate()
+   {
+   }
+
+   public DateOnlySerializationSurrogate(DateOnly value)
+   {
+      this.Value = value;
+   }
+
+   public XmlSchema GetSchema() => null;
+
+   public void ReadXml(System.Xml.XmlReader reader)
+   {
+      this.Value = DateOnly.ParseExact(reader.ReadElementContentAsString(), Format, System.Globalization.CultureInfo.InvariantCulture);
+   }
+
+   public void WriteXml(System.Xml.XmlWriter writer)
+   {
+      writer.WriteString(this.Value.ToString(Format, System.Globalization.CultureInfo.InvariantCulture));
+   }
 }

@@ -51,6 +51,14 @@ namespace Elvatra.Common.Utility
         /// Tries the cheap evaluation first and falls back to the slow one only when the fast path
         /// reports the sentinel rather than throwing.
         /// </summary>
+        /// <summary>
+        /// Evaluates an expression with no free parameters; a parameterless lambda gives the result of invoking it.
+        /// </summary>
+        public static object Evaluate(this Expression expression)
+        {
+            return Evaluate(expression, Array.Empty<object>());
+        }
+
         private static object Evaluate(this Expression expression, object[] args)
         {
             Param.RequireNotNull(expression, nameof(expression));
@@ -71,6 +79,79 @@ namespace Elvatra.Common.Utility
                 // that failed.
                 throw WrapException(ex, expression);
             }
+        }
+
+        /// <summary>
+        /// Handles constants, fields and properties of constants or closures, and lambdas whose body is
+        /// one of those or a parameter, without compiling. Returns CouldNotEvaluate for any other shape.
+        /// </summary>
+        private static object FastEvaluateNoThrow(Expression expression, object[] args)
+        {
+            if (expression is LambdaExpression lambda)
+            {
+                if (lambda.Parameters.Count != args.Length)
+                {
+                    return CouldNotEvaluate;
+                }
+
+                if (lambda.Body is ParameterExpression parameter)
+                {
+                    int index = lambda.Parameters.IndexOf(parameter);
+                    return index >= 0 ? args[index] : CouldNotEvaluate;
+                }
+
+                return FastEvaluateNoThrow(lambda.Body, Array.Empty<object>());
+            }
+
+            switch (expression)
+            {
+                case ConstantExpression constant:
+                    return constant.Value;
+
+                case MemberExpression member:
+                    object instance = null;
+                    if (member.Expression != null)
+                    {
+                        instance = FastEvaluateNoThrow(member.Expression, args);
+                        if (instance == CouldNotEvaluate || instance == null)
+                        {
+                            return CouldNotEvaluate;
+                        }
+                    }
+
+                    switch (member.Member)
+                    {
+                        case System.Reflection.FieldInfo field:
+                            return field.GetValue(instance);
+                        case System.Reflection.PropertyInfo property when property.GetIndexParameters().Length == 0:
+                            return property.GetValue(instance);
+                    }
+
+                    return CouldNotEvaluate;
+
+                default:
+                    return CouldNotEvaluate;
+            }
+        }
+
+        private static object SlowEvaluate(Expression expression, object[] args)
+        {
+            if (expression is LambdaExpression lambda && lambda.Parameters.Count == args.Length)
+            {
+                return lambda.Compile().DynamicInvoke(args);
+            }
+
+            return Expression.Lambda(expression).Compile().DynamicInvoke();
+        }
+
+        private static Exception WrapException(Exception exception, Expression expression)
+        {
+            if (exception is System.Reflection.TargetInvocationException && exception.InnerException != null)
+            {
+                exception = exception.InnerException;
+            }
+
+            return new InvalidOperationException("Could not evaluate expression: " + expression, exception);
         }
 
         /// <summary>
@@ -140,6 +221,25 @@ namespace Elvatra.Common.Utility
             return query.ApplyVisitor(GetRemovePseudoInvokeExpressionVisitor(betaReduce));
         }
 
+        public static Expression RemovePseudoInvoke(this Expression expression, bool betaReduce)
+        {
+            Param.RequireNotNull(expression, nameof(expression));
+
+            return GetRemovePseudoInvokeExpressionVisitor(betaReduce).Visit(expression);
+        }
+
+        private static ExpressionVisitor GetRemovePseudoInvokeExpressionVisitor(bool betaReduce)
+        {
+            return betaReduce ? removePseudoInvokeAndBetaReduceExpressionVisitor : removePseudoInvokeExpressionVisitor;
+        }
+
+        public static Expression BetaReduce(this Expression expression)
+        {
+            Param.RequireNotNull(expression, nameof(expression));
+
+            return betaReductionExpressionVisitor.Visit(expression);
+        }
+
         public static Expression<T> BetaReduce<T>(this Expression<T> expression)
         {
             return (Expression<T>)BetaReduce((Expression)expression);
@@ -193,20 +293,112 @@ namespace Elvatra.Common.Utility
             }
         }
 
+        private static Expression ReplaceParameter(Expression body, ParameterExpression original, Expression replacement)
+        {
+            return new ReplaceParameterVisitor(original, replacement).Visit(body);
+        }
+
+        /// <summary>
+        /// The lambda behind an invocation target: an inline or quoted lambda, or one held in a
+        /// constant or a closure. Null when the target is anything else.
+        /// </summary>
+        private static LambdaExpression GetLambda(Expression expression)
+        {
+            while (expression is UnaryExpression unary && (unary.NodeType == ExpressionType.Quote || unary.NodeType == ExpressionType.Convert))
+            {
+                expression = unary.Operand;
+            }
+
+            if (expression is LambdaExpression lambda)
+            {
+                return lambda;
+            }
+
+            object value = FastEvaluateNoThrow(expression, Array.Empty<object>());
+            return value as LambdaExpression;
+        }
+
+        /// <summary>
+        /// The lambda's body with each parameter replaced by its argument.
+        /// </summary>
+        private static Expression Inline(LambdaExpression lambda, IEnumerable<Expression> arguments)
+        {
+            var mapping = lambda.Parameters.Zip(arguments).ToDictionary(pair => pair.First, pair => pair.Second);
+            return new ReplaceParametersVisitor(mapping).Visit(lambda.Body);
+        }
+
         private sealed partial class RemovePseudoInvokeExpressionVisitor : ExpressionVisitor
         {
             private readonly bool betaReduce;
+
+            public RemovePseudoInvokeExpressionVisitor(bool betaReduce)
+            {
+                this.betaReduce = betaReduce;
+            }
+
+            protected override Expression VisitMethodCall(MethodCallExpression node)
+            {
+                if (node.Method.DeclaringType != typeof(ExpressionExtensions) || node.Method.Name != nameof(PseudoInvoke))
+                {
+                    return base.VisitMethodCall(node);
+                }
+
+                LambdaExpression lambda = GetLambda(node.Arguments[0]);
+                if (lambda == null)
+                {
+                    throw new InvalidOperationException("PseudoInvoke target is not a lambda expression: " + node.Arguments[0]);
+                }
+
+                IEnumerable<Expression> arguments = node.Arguments.Skip(1).Select(this.Visit).ToList();
+                Expression result = this.betaReduce ? Inline(lambda, arguments) : Expression.Invoke(lambda, arguments);
+                return this.Visit(result);
+            }
+        }
+
+        private sealed class BetaReductionExpressionVisitor : ExpressionVisitor
+        {
+            protected override Expression VisitInvocation(InvocationExpression node)
+            {
+                LambdaExpression lambda = GetLambda(node.Expression);
+                if (lambda == null)
+                {
+                    return base.VisitInvocation(node);
+                }
+
+                return this.Visit(Inline(lambda, node.Arguments.Select(this.Visit).ToList()));
+            }
         }
 
         private sealed partial class ReplaceParameterVisitor : ExpressionVisitor
         {
             private readonly ParameterExpression original;
             private readonly Expression replacement;
+
+            public ReplaceParameterVisitor(ParameterExpression original, Expression replacement)
+            {
+                this.original = original;
+                this.replacement = replacement;
+            }
+
+            protected override Expression VisitParameter(ParameterExpression node)
+            {
+                return node == this.original ? this.replacement : node;
+            }
         }
 
         private sealed partial class ReplaceParametersVisitor : ExpressionVisitor
         {
             private readonly Dictionary<ParameterExpression, Expression> mapping;
+
+            public ReplaceParametersVisitor(Dictionary<ParameterExpression, Expression> mapping)
+            {
+                this.mapping = mapping;
+            }
+
+            protected override Expression VisitParameter(ParameterExpression node)
+            {
+                return this.mapping.TryGetValue(node, out Expression replacement) ? replacement : node;
+            }
         }
 
         /// <summary>
@@ -299,6 +491,91 @@ namespace Elvatra.Common.Utility
         public static DateTime? SafeMin<T>(this IQueryable<T> items, Expression<Func<T, DateTime>> selector)
         {
             return items.Select(selector).SafeMin();
+        }
+
+        public static decimal SafeSum(this IQueryable<decimal> items)
+        {
+            return items.Select(item => (decimal?)item).Sum() ?? 0;
+        }
+
+        public static double SafeSum(this IQueryable<double> items)
+        {
+            return items.Select(item => (double?)item).Sum() ?? 0;
+        }
+
+        public static int SafeSum(this IQueryable<int> items)
+        {
+            return items.Select(item => (int?)item).Sum() ?? 0;
+        }
+
+        public static long SafeSum(this IQueryable<long> items)
+        {
+            return items.Select(item => (long?)item).Sum() ?? 0;
+        }
+
+        public static float SafeSum(this IQueryable<float> items)
+        {
+            return items.Select(item => (float?)item).Sum() ?? 0;
+        }
+
+        public static decimal? SafeMax(this IQueryable<decimal> items)
+        {
+            return items.Select(item => (decimal?)item).Max();
+        }
+
+        public static double? SafeMax(this IQueryable<double> items)
+        {
+            return items.Select(item => (double?)item).Max();
+        }
+
+        public static int? SafeMax(this IQueryable<int> items)
+        {
+            return items.Select(item => (int?)item).Max();
+        }
+
+        public static long? SafeMax(this IQueryable<long> items)
+        {
+            return items.Select(item => (long?)item).Max();
+        }
+
+        public static float? SafeMax(this IQueryable<float> items)
+        {
+            return items.Select(item => (float?)item).Max();
+        }
+
+        public static DateTime? SafeMax(this IQueryable<DateTime> items)
+        {
+            return items.Select(item => (DateTime?)item).Max();
+        }
+
+        public static decimal? SafeMin(this IQueryable<decimal> items)
+        {
+            return items.Select(item => (decimal?)item).Min();
+        }
+
+        public static double? SafeMin(this IQueryable<double> items)
+        {
+            return items.Select(item => (double?)item).Min();
+        }
+
+        public static int? SafeMin(this IQueryable<int> items)
+        {
+            return items.Select(item => (int?)item).Min();
+        }
+
+        public static long? SafeMin(this IQueryable<long> items)
+        {
+            return items.Select(item => (long?)item).Min();
+        }
+
+        public static float? SafeMin(this IQueryable<float> items)
+        {
+            return items.Select(item => (float?)item).Min();
+        }
+
+        public static DateTime? SafeMin(this IQueryable<DateTime> items)
+        {
+            return items.Select(item => (DateTime?)item).Min();
         }
     }
 }

@@ -45,5 +45,15 @@ namespace Elvatra.Common.Utility
                                     item5 is null ? 0 : item5.GetHashCode(),
                                     item6 is null ? 0 : item6.GetHashCode());
         }
+
+        public static int CombineHashCodes(int h1, int h2) => HashCode.Combine(h1, h2);
+
+        public static int CombineHashCodes(int h1, int h2, int h3) => HashCode.Combine(h1, h2, h3);
+
+        public static int CombineHashCodes(int h1, int h2, int h3, int h4) => HashCode.Combine(h1, h2, h3, h4);
+
+        public static int CombineHashCodes(int h1, int h2, int h3, int h4, int h5) => HashCode.Combine(h1, h2, h3, h4, h5);
+
+        public static int CombineHashCodes(int h1, int h2, int h3, int h4, int h5, int h6) => HashCode.Combine(h1, h2, h3, h4, h5, h6);
     }
 }

@@ -259,6 +259,46 @@ namespace Elvatra.Common.Utility
             private readonly LifetimeHandle lifetimeHandle;
             private readonly string propertyName;
             public event NotifyCollectionChangedEventHandler CollectionChanged;
+
+            /// <summary>
+            /// A null property name stands for any property.
+            /// </summary>
+            public NotifyPropertyChangedAdaptor(INotifyPropertyChanged notifyPropertyChanged, string propertyName)
+            {
+                this.propertyName = propertyName;
+                this.lifetimeHandle = WeakPropertyChangedListener.Attach(notifyPropertyChanged, this.OnPropertyChanged);
+            }
+
+            public NotifyPropertyChangedAdaptor(Expression<Func<object>> propertyAccessor)
+                : this(GetOwner(propertyAccessor, out string propertyName), propertyName)
+            {
+            }
+
+            private static INotifyPropertyChanged GetOwner(Expression<Func<object>> propertyAccessor, out string propertyName)
+            {
+                Expression body = propertyAccessor.Body;
+                // A value-type property is boxed to object through a Convert node.
+                if (body is UnaryExpression unary && (body.NodeType == ExpressionType.Convert || body.NodeType == ExpressionType.ConvertChecked))
+                {
+                    body = unary.Operand;
+                }
+
+                MemberExpression memberExpression = (MemberExpression)body;
+                propertyName = memberExpression.Member.Name;
+                return (INotifyPropertyChanged)memberExpression.Expression.Evaluate();
+            }
+
+            private void OnPropertyChanged(object sender, PropertyChangedEventArgs e)
+            {
+                if (this.propertyName == null || string.IsNullOrEmpty(e.PropertyName) || e.PropertyName == this.propertyName)
+                {
+                    this.CollectionChanged?.Invoke(this, CollectionResetEventArgs);
+                }
+            }
+
+            public IEnumerator<object> GetEnumerator() => EmptyEnumerator<object>.Instance;
+
+            IEnumerator IEnumerable.GetEnumerator() => EmptyEnumerator<object>.Instance;
         }
 
         /// <summary>
@@ -297,9 +337,6 @@ namespace Elvatra.Common.Utility
         {
             Param.RequireNotNull(items);
             Param.RequireNotNull(notifyPropertyChanged);
-            // propertyName is a string, which implements no ICollection<T>, so this call binds to
-            // the generic collection overload only when T is inferred from something other than a
-            // string.
             Param.RequireNotNullOrEmpty(propertyName);
 
             return items.DependentOn<TItem, object>(new NotifyPropertyChangedAdaptor(notifyPropertyChanged, propertyName));
@@ -312,6 +349,14 @@ namespace Elvatra.Common.Utility
 
             // A null name makes the adaptor respond to changes of any property.
             return items.DependentOn<TItem, object>(new NotifyPropertyChangedAdaptor(notifyPropertyChanged, null));
+        }
+
+        /// <summary>
+        /// Add, Remove and Reset can change a collection's Count; Replace and Move cannot.
+        /// </summary>
+        public static bool ChangesCountProperty(this NotifyCollectionChangedAction action)
+        {
+            return action == NotifyCollectionChangedAction.Add || action == NotifyCollectionChangedAction.Remove || action == NotifyCollectionChangedAction.Reset;
         }
 
         public static IEnumerable<T> One<T>(T item)

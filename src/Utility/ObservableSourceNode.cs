@@ -10,6 +10,12 @@ namespace Elvatra.Common.Utility
         private readonly INotifyCollectionChanged source;
         private readonly ObservableSourceNode next;
 
+        public ObservableSourceNode(INotifyCollectionChanged source, ObservableSourceNode next)
+        {
+            this.source = source;
+            this.next = next;
+        }
+
         public INotifyCollectionChanged Source
         {
             get { return this.source; }

@@ -38,5 +38,48 @@ namespace Elvatra.Common.Utility
 
             ThrowCannotBeEmptyArgumentException(paramName);
         }
+
+        public static void RequireNotNullOrEmpty([ValidatedNotNull] string param, [CallerArgumentExpression("param")] string paramName = null)
+        {
+            RequireNotNull(param, paramName);
+
+            if (param.Length > 0)
+                return;
+
+            ThrowCannotBeEmptyArgumentException(paramName);
+        }
+
+        public static void RequireGreaterThanZero(int param, [CallerArgumentExpression("param")] string paramName = null)
+        {
+            if (param <= 0)
+                throw new ArgumentOutOfRangeException(paramName, param, "Value must be greater than zero.");
+        }
+
+        public static void RequireGreaterThanOrEqualToZero(int param, [CallerArgumentExpression("param")] string paramName = null)
+        {
+            if (param < 0)
+                throw new ArgumentOutOfRangeException(paramName, param, "Value must be greater than or equal to zero.");
+        }
+
+        /// <summary>
+        /// Both bounds are inclusive.
+        /// </summary>
+        public static void RequireInRange<T>(T param, string paramName, T minimum, T maximum) where T : IComparable<T>
+        {
+            if (param.CompareTo(minimum) < 0 || param.CompareTo(maximum) > 0)
+                throw new ArgumentOutOfRangeException(paramName, param, $"Value must be between {minimum} and {maximum}.");
+        }
+
+        [DoesNotReturn]
+        static void ThrowArgumentNullException(string paramName)
+        {
+            throw new ArgumentNullException(paramName);
+        }
+
+        [DoesNotReturn]
+        static void ThrowCannotBeEmptyArgumentException(string paramName)
+        {
+            throw new ArgumentException("Value cannot be empty.", paramName);
+        }
     }
 }

@@ -64,6 +64,22 @@ public partial class ProgressStream : Stream
 
 	#endregion Events / Delegates
 
+	#region Constructors
+
+	public ProgressStream(Stream streamToWrap, bool ownsStream)
+	{
+		Param.RequireNotNull(streamToWrap, nameof(streamToWrap));
+		if (streamToWrap is ProgressStream)
+		{
+			throw new ArgumentException("The stream is already a ProgressStream.", nameof(streamToWrap));
+		}
+
+		this.wrappedStream = streamToWrap;
+		this.ownsStream = ownsStream;
+	}
+
+	#endregion Constructors
+
 	#region Public Properties
 
 	/// <summary>
@@ -247,9 +263,7 @@ public partial class ProgressStream : Stream
 	{
 		this.ThrowIfDisposed();
 
-		// The base Stream implementation routes the write back through this stream's Write
-		// overloads.
-		await base.WriteAsync(buffer, offset, count, cancellationToken).ConfigureAwait(false);
+		await this.wrappedStream.WriteAsync(buffer, offset, count, cancellationToken).ConfigureAwait(false);
 		// Counted only after the awaited write completes; a faulted or cancelled write adds
 		// nothing.
 		this.OnBytesWritten(count);
@@ -262,10 +276,82 @@ public partial class ProgressStream : Stream
 	{
 		this.ThrowIfDisposed();
 
-		await base.WriteAsync(buffer, cancellationToken).ConfigureAwait(false);
+		await this.wrappedStream.WriteAsync(buffer, cancellationToken).ConfigureAwait(false);
 		// Counts the whole buffer length, since a completed write has consumed all of it.
 		this.OnBytesWritten(buffer.Length);
 	}
 
+	public override void Flush()
+	{
+		this.ThrowIfDisposed();
+		this.wrappedStream.Flush();
+	}
+
+	public override int Read(byte[] buffer, int offset, int count)
+	{
+		this.ThrowIfDisposed();
+		int bytesRead = this.wrappedStream.Read(buffer, offset, count);
+		this.OnBytesRead(bytesRead);
+		return bytesRead;
+	}
+
+	public override void Write(byte[] buffer, int offset, int count)
+	{
+		this.ThrowIfDisposed();
+		this.wrappedStream.Write(buffer, offset, count);
+		this.OnBytesWritten(count);
+	}
+
+	public override long Seek(long offset, SeekOrigin origin)
+	{
+		this.ThrowIfDisposed();
+		return this.wrappedStream.Seek(offset, origin);
+	}
+
+	public override void SetLength(long value)
+	{
+		this.ThrowIfDisposed();
+		this.wrappedStream.SetLength(value);
+	}
+
+	/// <summary>
+	/// Lets go of the wrapped stream, and disposes it only when owned. The totals stay readable.
+	/// </summary>
+	protected override void Dispose(bool disposing)
+	{
+		Stream stream = this.wrappedStream;
+		this.wrappedStream = null;
+		if (disposing && this.ownsStream)
+		{
+			stream?.Dispose();
+		}
+
+		base.Dispose(disposing);
+	}
+
 	#endregion Stream Overrides
+
+	#region Private Member Functions
+
+	private void ThrowIfDisposed()
+	{
+		if (this.wrappedStream == null)
+		{
+			throw new ObjectDisposedException(nameof(ProgressStream));
+		}
+	}
+
+	private void OnBytesRead(int count)
+	{
+		this.totalBytesRead += count;
+		this.TotalBytesReadChanged?.Invoke(this, EventArgs.Empty);
+	}
+
+	private void OnBytesWritten(int count)
+	{
+		this.totalBytesWritten += count;
+		this.TotalBytesWrittenChanged?.Invoke(this, EventArgs.Empty);
+	}
+
+	#endregion Private Member Functions
 }

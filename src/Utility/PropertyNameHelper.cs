@@ -120,4 +120,48 @@ public static partial class PropertyNameHelper
 	{
 		return GetPropertyNameUntyped(expression);
 	}
+
+	/// <summary>
+	/// The member access that the lambda's body is, with any conversion around it removed.
+	/// </summary>
+	/// <exception cref="ArgumentException">The body is not a property access.</exception>
+	public static MemberExpression ExtractMemberExpression(LambdaExpression expression)
+	{
+		Param.RequireNotNull(expression, nameof(expression));
+
+		Expression body = expression.Body;
+		while (body is UnaryExpression unary && (unary.NodeType == ExpressionType.Convert || unary.NodeType == ExpressionType.ConvertChecked))
+		{
+			body = unary.Operand;
+		}
+
+		if (body is MemberExpression memberExpression && memberExpression.Member is PropertyInfo)
+		{
+			return memberExpression;
+		}
+
+		throw new ArgumentException("The expression must be a property access: " + expression, nameof(expression));
+	}
+
+	public static string GetPropertyName(MemberExpression memberExpression)
+	{
+		Param.RequireNotNull(memberExpression, nameof(memberExpression));
+
+		return memberExpression.Member.Name;
+	}
+
+	private static string GetPropertyNameUntyped(LambdaExpression expression)
+	{
+		return GetPropertyName(ExtractMemberExpression(expression));
+	}
+
+	private static PropertyInfo GetPropertyInfoUntyped(LambdaExpression expression)
+	{
+		return (PropertyInfo)ExtractMemberExpression(expression).Member;
+	}
+
+	private static bool IsMatchUntyped(LambdaExpression expression, string propertyName)
+	{
+		return GetPropertyNameUntyped(expression) == propertyName;
+	}
 }

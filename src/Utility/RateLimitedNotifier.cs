@@ -41,6 +41,48 @@ public partial class RateLimitedNotifier : IDisposable
 
 	#endregion
 
+	#region Constructors
+
+	/// <summary>
+	/// The notice is posted to the SynchronizationContext current at construction, or to the
+	/// thread pool when there is none.
+	/// </summary>
+	public RateLimitedNotifier(Action notify, TimeSpan delay)
+	{
+		Param.RequireNotNull(notify, nameof(notify));
+
+		this.delayMilliseconds = (long)delay.TotalMilliseconds;
+		this.synchronizationContext = SynchronizationContext.Current ?? new SynchronizationContext();
+		this.notifyCallback = _ =>
+		{
+			Interlocked.Exchange(ref this.state, IdleState);
+			notify();
+		};
+		this.timer = new Timer(this.TimerCallback, null, Timeout.Infinite, Timeout.Infinite);
+	}
+
+	#endregion
+
+	#region Public Member Functions
+
+	/// <summary>
+	/// Starts the delay unless a notice is already pending, in which case this one joins it.
+	/// </summary>
+	public void Notify()
+	{
+		if (Interlocked.CompareExchange(ref this.state, NotificationPendingState, IdleState) == IdleState)
+		{
+			this.timer.Change(this.delayMilliseconds, Timeout.Infinite);
+		}
+	}
+
+	public void Dispose()
+	{
+		this.timer.Dispose();
+	}
+
+	#endregion
+
 	#region Private Member Functions
 
 	/// <summary>

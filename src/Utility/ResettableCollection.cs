@@ -70,6 +70,7 @@ public class ResettableCollection<T> : ObservableCollection<T>, ICanForceResetEv
 			// Materialised once so that Count and indexing do not enumerate a lazy source several
 			// times.
 			IList<T> newContentsList = (newContents as IList<T>) ?? newContents.ToList();
+			newContents = newContentsList;
 
 			// Only sizes equal, one larger or one smaller are tried as single edits; any other
 			// size falls through to a full reset.
@@ -98,10 +99,10 @@ public class ResettableCollection<T> : ObservableCollection<T>, ICanForceResetEv
 
 		// The inner list is changed directly so that only the one reset notice from
 		// RaiseResetEvents goes out.
+		// Copied before the clear, since newContents may be a view of this collection.
+		List<T> contents = newContents.ToList();
 		this.Items.Clear();
-		// Enumerates newContents again, not newContentsList, so a one-pass enumerable may come up
-		// empty here after a failed simplify.
-		this.Items.AddRange(newContents);
+		this.Items.AddRange(contents);
 		RaiseResetEvents();
 	}
 	#endregion

@@ -616,7 +616,110 @@ public static partial class SerializationUtility
 		return HasDataContractAttribute(typeof(T));
 	}
 
+	public static DataContractSerializer CreateSerializer(Type type)
+	{
+		return CreateSerializer(type, null);
+	}
+
+	/// <summary>
+	/// The serializer every method here uses; DateOnly and TimeOnly values go through their surrogates.
+	/// </summary>
+	public static DataContractSerializer CreateSerializer(Type type, IEnumerable<Type> knownTypes)
+	{
+		Param.RequireNotNull(type, "type");
+
+		DataContractSerializer serializer = new DataContractSerializer(type, knownTypes);
+		serializer.SetSerializationSurrogateProvider(DateOnlyAndTimeOnlySerializationSurrogateProvider.Instance);
+		return serializer;
+	}
+
+	public static byte[] ToByteArray(object itemToSerialize, Type type, IEnumerable<Type> knownTypes)
+	{
+		if (itemToSerialize == null)
+		{
+			// Can't serialize null.
+			return null;
+		}
+
+		return ToByteArray(itemToSerialize, CreateSerializer(type, knownTypes));
+	}
+
+	public static object FromByteArray(byte[] serializedData, Type type, IEnumerable<Type> knownTypes)
+	{
+		if (serializedData == null)
+		{
+			// Can't deserialize null, so get a default value.
+			return Default(type);
+		}
+
+		return FromByteArray(serializedData, CreateSerializer(type, knownTypes));
+	}
+
+	public static string ToString(object itemToSerialize, Type type, IEnumerable<Type> knownTypes)
+	{
+		return ToString(itemToSerialize, type, knownTypes, null);
+	}
+
+	public static string ToFormattedString(object itemToSerialize, Type type, IEnumerable<Type> knownTypes)
+	{
+		return ToString(itemToSerialize, type, knownTypes, new XmlWriterSettings { Indent = true });
+	}
+
+	public static void CheckHasDataContractAttributeOrIsPrimitive(Type type)
+	{
+		Param.RequireNotNull(type, "type");
+
+		if (!HasDataContractAttribute(type) && !IsPrimitive(type))
+		{
+			throw new InvalidOperationException($"Type {type.FullName} must have a [DataContract] attribute or be a primitive type.");
+		}
+	}
+
+	public static void CheckHasDataContractAttribute(Type type)
+	{
+		Param.RequireNotNull(type, "type");
+
+		if (!HasDataContractAttribute(type))
+		{
+			throw new InvalidOperationException($"Type {type.FullName} must have a [DataContract] attribute.");
+		}
+	}
+
+	public static bool HasDataContractAttribute(Type type)
+	{
+		Param.RequireNotNull(type, "type");
+
+		return type.IsDefined(typeof(DataContractAttribute), false);
+	}
+
 	#endregion Public Member Functions
+
+	#region Private Member Functions
+
+	/// <summary>
+	/// Primitives, string, enums and the other framework value types that DataContractSerializer
+	/// writes without a contract.
+	/// </summary>
+	private static bool IsPrimitive(Type type)
+	{
+		type = Nullable.GetUnderlyingType(type) ?? type;
+		return type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(decimal) ||
+			type == typeof(DateTime) || type == typeof(DateTimeOffset) || type == typeof(TimeSpan) ||
+			type == typeof(Guid) || type == typeof(Uri) || type == typeof(DateOnly) || type == typeof(TimeOnly) ||
+			type == typeof(byte[]);
+	}
+
+	private static object Default(Type type)
+	{
+		return (type != null) && type.IsValueType ? Activator.CreateInstance(type) : null;
+	}
+
+	private static bool ArraysAreEqual(byte[] array1, byte[] array2, int length)
+	{
+		return array1.AsSpan(0, length).SequenceEqual(array2.AsSpan(0, length));
+	}
+
+	#endregion Private Member Functions
 
 	/// <summary>
 	/// The static fields are built once per enum type on first use and shared after that.

@@ -105,5 +105,30 @@ public static partial class StreamUtility
 		}
 	}
 
-	#endregion Public Member Functions 
+	#endregion Public Member Functions
+
+	#region Private Member Functions
+
+	/// <summary>
+	/// A buffer for the bytes from the stream's position to its end.
+	/// </summary>
+	private static byte[] GetBufferForRemainingStream(Stream stream)
+	{
+		long remaining = Math.Max(0, stream.Length - stream.Position);
+		if (remaining > int.MaxValue)
+			throw new IOException("The stream is too long to be read into one array.");
+		return new byte[remaining];
+	}
+
+	/// <summary>
+	/// The bytes written to the stream, without a copy.
+	/// </summary>
+	internal static ArraySegment<byte> GetArraySegment(MemoryStream stream)
+	{
+		if (stream.TryGetBuffer(out ArraySegment<byte> buffer))
+			return new ArraySegment<byte>(buffer.Array, buffer.Offset, (int)stream.Length);
+		return new ArraySegment<byte>(stream.ToArray());
+	}
+
+	#endregion Private Member Functions
 }

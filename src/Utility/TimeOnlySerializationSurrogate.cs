@@ -27,4 +27,33 @@ internal partial class TimeOnlySerializationSurrogate : IXmlSerializable
 	public TimeOnly Value { get; private set; }
 
 	#endregion Properties
+
+	#region Constructors
+
+	public TimeOnlySerializationSurrogate()
+	{
+	}
+
+	public TimeOnlySerializationSurrogate(TimeOnly value)
+	{
+		this.Value = value;
+	}
+
+	#endregion Constructors
+
+	#region IXmlSerializable
+
+	public XmlSchema GetSchema() => null;
+
+	public void ReadXml(System.Xml.XmlReader reader)
+	{
+		this.Value = TimeOnly.ParseExact(reader.ReadElementContentAsString(), Format, System.Globalization.CultureInfo.InvariantCulture);
+	}
+
+	public void WriteXml(System.Xml.XmlWriter writer)
+	{
+		writer.WriteString(this.Value.ToString(Format, System.Globalization.CultureInfo.InvariantCulture));
+	}
+
+	#endregion IXmlSerializable
 }

@@ -9,6 +9,42 @@ public partial class WeakPropertyChangedListener
     private INotifyPropertyChanged? notify;
     private WeakReference? weakReferenceToHandler;
 
+    private WeakPropertyChangedListener(INotifyPropertyChanged notify, PropertyChangedEventHandler handler)
+    {
+        this.notify = notify;
+        this.weakReferenceToHandler = new WeakReference(handler);
+        notify.PropertyChanged += this.OnPropertyChanged;
+    }
+
+    /// <summary>
+    /// The source holds only this listener, and the listener holds the handler weakly; the
+    /// returned handle keeps the handler alive until it is disposed.
+    /// </summary>
+    public static LifetimeHandle Attach(INotifyPropertyChanged notify, PropertyChangedEventHandler handler)
+    {
+        Param.RequireNotNull(notify, nameof(notify));
+        Param.RequireNotNull(handler, nameof(handler));
+
+        return new LifetimeHandle(handler, new WeakPropertyChangedListener(notify, handler));
+    }
+
+    public void Disconnect()
+    {
+        if (this.notify != null)
+        {
+            this.notify.PropertyChanged -= this.OnPropertyChanged;
+            this.notify = null;
+        }
+    }
+
+    private void OnPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (this.weakReferenceToHandler?.Target is PropertyChangedEventHandler handler)
+            handler(sender, e);
+        else
+            this.Disconnect();
+    }
+
     /// <summary>
     /// The lambda body must be a member access on an INotifyPropertyChanged instance, such as ()
     /// =&gt; vm.Name; any other shape fails the cast.

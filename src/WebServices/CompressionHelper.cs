@@ -24,5 +24,26 @@ namespace Elvatra.Common.WebServices
             }
             return StreamUtility.GetArraySegment(ms);
         }
+
+        /// <summary>
+        /// The gzip of the data when that is smaller, otherwise the data itself.
+        /// </summary>
+        public static ArraySegment<byte> TryGZipCompressData(byte[] data, out bool isZipped)
+        {
+            Param.RequireNotNull(data, "data");
+
+            if (data.Length > 0)
+            {
+                ArraySegment<byte> compressed = GZipCompress(data);
+                if (compressed.Count < data.Length)
+                {
+                    isZipped = true;
+                    return compressed;
+                }
+            }
+
+            isZipped = false;
+            return new ArraySegment<byte>(data);
+        }
     }
 }

@@ -9,6 +9,18 @@ namespace Elvatra.Common.WebServices
     {
         readonly XmlDictionaryReaderQuotas xmlDictionaryReaderQuotas;
 
+        public DataContractMethodArgumentSerializer(XmlDictionaryReaderQuotas xmlDictionaryReaderQuotas)
+        {
+            Param.RequireNotNull(xmlDictionaryReaderQuotas, "xmlDictionaryReaderQuotas");
+
+            this.xmlDictionaryReaderQuotas = xmlDictionaryReaderQuotas;
+        }
+
+        protected virtual DataContractSerializer CreateDataContractSerializer(Type type)
+        {
+            return SerializationUtility.CreateSerializer(type);
+        }
+
         /// <summary>
         /// Writes all arguments, in parameter order, inside one "args" element.
         /// </summary>

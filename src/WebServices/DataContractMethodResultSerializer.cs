@@ -1,11 +1,18 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.Serialization;
 using System.Xml;
+using Elvatra.Common.Utility;
 
 namespace Elvatra.Common.WebServices
 {
     public partial class DataContractMethodResultSerializer : IMethodResultSerializer
     {
+        protected virtual DataContractSerializer CreateDataContractSerializer(Type type, IEnumerable<Type>? knownTypes)
+        {
+            return SerializationUtility.CreateSerializer(type, knownTypes);
+        }
+
         /// <summary>
         /// Writes a single result as binary XML; known types let polymorphic results be serialized.
         /// </summary>

@@ -7,6 +7,12 @@ namespace Elvatra.Common.WebServices
     {
         private readonly object? faultDto;
 
+        public FaultException(object? faultDto)
+            : base("The service answered with a fault: " + (faultDto?.ToString() ?? "null"))
+        {
+            this.faultDto = faultDto;
+        }
+
         /// <summary>
         /// May be null if the fault body held a null value.
         /// </summary>

@@ -1,3 +1,5 @@
+using System.Reflection;
+
 namespace Elvatra.Common.WebServices
 {
     /// <summary>
@@ -9,5 +11,22 @@ namespace Elvatra.Common.WebServices
         private readonly Type type;
 
         public Type Type => type;
+
+        public FaultTypeAttribute(Type type)
+        {
+            this.type = type;
+        }
+
+        /// <summary>
+        /// The fault types named on the method and on the interface that declares it.
+        /// </summary>
+        public static IEnumerable<Type> GetKnownFaultTypes(MethodInfo methodInfo)
+        {
+            return methodInfo.GetCustomAttributes<FaultTypeAttribute>()
+                .Concat(methodInfo.DeclaringType.GetCustomAttributes<FaultTypeAttribute>())
+                .Select(attribute => attribute.Type)
+                .Distinct()
+                .ToList();
+        }
     }
 }

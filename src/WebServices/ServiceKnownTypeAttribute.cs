@@ -1,3 +1,4 @@
+using System.Reflection;
 using Elvatra.Common.Utility;
 
 namespace Elvatra.Common.WebServices
@@ -11,5 +12,22 @@ namespace Elvatra.Common.WebServices
         private readonly Type type;
 
         public Type Type => type;
+
+        public ServiceKnownTypeAttribute(Type type)
+        {
+            this.type = type;
+        }
+
+        /// <summary>
+        /// The known types named on the method and on the interface that declares it.
+        /// </summary>
+        public static IEnumerable<Type> GetKnownTypes(MethodInfo methodInfo)
+        {
+            return methodInfo.GetCustomAttributes<ServiceKnownTypeAttribute>()
+                .Concat(methodInfo.DeclaringType.GetCustomAttributes<ServiceKnownTypeAttribute>())
+                .Select(attribute => attribute.Type)
+                .Distinct()
+                .ToList();
+        }
     }
 }

@@ -35,4 +35,20 @@ public static partial class TaskUnwrapper
 
     return value;
   }
+
+  /// <summary>
+  /// The result type of a Task&lt;T&gt;; any other type is returned unchanged.
+  /// </summary>
+  public static Type UnwrapType(Type type)
+  {
+    Param.RequireNotNull(type, nameof(type));
+
+    return IsTypedTask(type) ? type.GetGenericArguments()[0] : type;
+  }
+
+  public static bool IsVoidTask(Type type) => type == typeof(Task);
+
+  public static bool IsTypedTask(Type type) => type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Task<>);
+
+  private static object? UnwrapTask(object task) => task.GetType().GetProperty(nameof(Task<object>.Result))!.GetValue(task);
 }
