@@ -8,6 +8,11 @@ namespace Elvatra.Common.Validation
     {
         private readonly string affectedPropertyName;
 
+        public AffectsValidationOfAttribute(string affectedPropertyName)
+        {
+            this.affectedPropertyName = affectedPropertyName;
+        }
+
         public string AffectedPropertyName => affectedPropertyName;
     }
 }

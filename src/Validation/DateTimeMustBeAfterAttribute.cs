@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Reflection;
 
 namespace Elvatra.Common.Validation
@@ -12,6 +13,11 @@ namespace Elvatra.Common.Validation
         /// Passed unchanged to each rule this attribute creates.
         /// </summary>
         private readonly DateTime mustBeAfterValue;
+
+        public DateTimeMustBeAfterAttribute(string mustBeAfterValue)
+        {
+            this.mustBeAfterValue = DateTime.Parse(mustBeAfterValue, CultureInfo.InvariantCulture);
+        }
 
         public DateTime MustBeAfterValue => mustBeAfterValue;
 

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Reflection;
 
 namespace Elvatra.Common.Validation
@@ -12,6 +13,11 @@ namespace Elvatra.Common.Validation
         /// Passed unchanged to each rule this attribute creates.
         /// </summary>
         private readonly DateTime mustBeBeforeValue;
+
+        public DateTimeMustBeBeforeAttribute(string mustBeBeforeValue)
+        {
+            this.mustBeBeforeValue = DateTime.Parse(mustBeBeforeValue, CultureInfo.InvariantCulture);
+        }
 
         public DateTime MustBeBeforeValue => mustBeBeforeValue;
 

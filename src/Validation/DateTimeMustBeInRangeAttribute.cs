@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Reflection;
 
 namespace Elvatra.Common.Validation
@@ -13,6 +14,12 @@ namespace Elvatra.Common.Validation
         /// </summary>
         private readonly DateTime minimum;
         private readonly DateTime maximum;
+
+        public DateTimeMustBeInRangeAttribute(string minimum, string maximum)
+        {
+            this.minimum = DateTime.Parse(minimum, CultureInfo.InvariantCulture);
+            this.maximum = DateTime.Parse(maximum, CultureInfo.InvariantCulture);
+        }
 
         public DateTime Minimum => minimum;
 

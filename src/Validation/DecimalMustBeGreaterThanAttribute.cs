@@ -13,6 +13,11 @@ namespace Elvatra.Common.Validation
         /// </summary>
         private readonly decimal mustBeGreaterThanValue;
 
+        public DecimalMustBeGreaterThanAttribute(double mustBeGreaterThanValue)
+        {
+            this.mustBeGreaterThanValue = (decimal)mustBeGreaterThanValue;
+        }
+
         public decimal MustBeGreaterThanValue => mustBeGreaterThanValue;
 
         /// <summary>

@@ -13,6 +13,11 @@ namespace Elvatra.Common.Validation
         /// </summary>
         private readonly decimal mustBeGreaterThanOrEqualToValue;
 
+        public DecimalMustBeGreaterThanOrEqualToAttribute(double mustBeGreaterThanOrEqualToValue)
+        {
+            this.mustBeGreaterThanOrEqualToValue = (decimal)mustBeGreaterThanOrEqualToValue;
+        }
+
         public decimal MustBeGreaterThanOrEqualToValue => mustBeGreaterThanOrEqualToValue;
 
         /// <summary>

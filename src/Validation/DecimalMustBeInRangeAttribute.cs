@@ -14,6 +14,12 @@ namespace Elvatra.Common.Validation
         private readonly decimal minimum;
         private readonly decimal maximum;
 
+        public DecimalMustBeInRangeAttribute(double minimum, double maximum)
+        {
+            this.minimum = (decimal)minimum;
+            this.maximum = (decimal)maximum;
+        }
+
         public decimal Minimum => minimum;
 
         public decimal Maximum => maximum;

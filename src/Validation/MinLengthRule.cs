@@ -64,5 +64,5 @@ public class MinLengthRule<T> : StringValidationRule<T>
         return Resources.CannotBeShorterThan;
     }
 
-    public int MaxLength => minLength;
+    public int MinLength => minLength;
 }

@@ -12,15 +12,13 @@ namespace Elvatra.Common.Validation
 
         public override ValidationRule<T> CreateValidationRule<T>(PropertyInfo property)
         {
-            // The ErrorMessage getter is bypassed, so a rule built from an attribute with no
-            // message set gets null, and the rule constructor requires a non-empty message.
-            return new MustBeValidUriRule<T>(property, errorMessage!, GetSchemesAsArray());
+            // The ErrorMessage getter supplies the resource text when no message is set.
+            return new MustBeValidUriRule<T>(property, ErrorMessage!, GetSchemesAsArray());
         }
 
         public string? ErrorMessage
         {
-            // Reading the property falls back to the resource text, but that fallback never
-            // reaches the rule.
+            // Reading the property falls back to the resource text.
             get => errorMessage ?? Resources.MustBeAUri;
             set => errorMessage = value;
         }
@@ -31,6 +29,19 @@ namespace Elvatra.Common.Validation
             // The setter goes through SetSchemes, which also keeps the semicolon-separated form
             // used to build the scheme array.
             set => SetSchemes(value);
+        }
+
+        private void SetSchemes(string? value)
+        {
+            schemes = value;
+        }
+
+        /// <summary>
+        /// The schemes split on ';'; none means any scheme.
+        /// </summary>
+        private string[] GetSchemesAsArray()
+        {
+            return schemes?.Split(schemesSeparator, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries) ?? Array.Empty<string>();
         }
     }
 }

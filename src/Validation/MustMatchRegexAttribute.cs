@@ -9,6 +9,17 @@ namespace Elvatra.Common.Validation
         private readonly Regex regex;
         private readonly string errorMessage;
 
+        public MustMatchRegexAttribute(string regexPattern, string errorMessage)
+            : this(regexPattern, RegexOptions.None, errorMessage)
+        {
+        }
+
+        public MustMatchRegexAttribute(string regexPattern, RegexOptions regexOptions, string errorMessage)
+        {
+            this.regex = new Regex(regexPattern, regexOptions);
+            this.errorMessage = errorMessage;
+        }
+
         /// <summary>
         /// All properties built from this attribute share one Regex instance, along with its
         /// options.

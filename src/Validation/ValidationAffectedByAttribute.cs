@@ -8,6 +8,11 @@ namespace Elvatra.Common.Validation
     {
         private readonly string affectedByPropertyName;
 
+        public ValidationAffectedByAttribute(string affectedByPropertyName)
+        {
+            this.affectedByPropertyName = affectedByPropertyName;
+        }
+
         public string AffectedByPropertyName
         {
             get { return affectedByPropertyName; }

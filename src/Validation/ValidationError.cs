@@ -19,6 +19,16 @@ namespace Elvatra.Common.Validation
         private readonly string? message;
 
         /// <summary>
+        /// A null entity is stored as is.
+        /// </summary>
+        public ValidationError(object entity, string? propertyName, string? message)
+        {
+            this.entity = entity;
+            this.propertyName = propertyName;
+            this.message = message;
+        }
+
+        /// <summary>
         /// Gets the object associated with the error.
         /// </summary>
         public object Entity
@@ -68,6 +78,14 @@ namespace Elvatra.Common.Validation
         {
             // True until the first error is added, because the list is created lazily.
             get { return errors == null; }
+        }
+
+        public void AddIfNotNull(ValidationError? error)
+        {
+            if (error != null)
+            {
+                (errors ??= new List<ValidationError>()).Add(error);
+            }
         }
     }
 }
