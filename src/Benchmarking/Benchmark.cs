@@ -16,6 +16,26 @@ public class Benchmark
   private readonly Func<Task>? asyncAction;
   private readonly BenchmarkConfig config;
 
+  public Benchmark(string name, Action action, BenchmarkConfig config = null)
+  {
+    Param.RequireNotNull(name, nameof(name));
+    Param.RequireNotNull(action, nameof(action));
+
+    this.name = name;
+    this.action = action;
+    this.config = config ?? BenchmarkConfig.Default;
+  }
+
+  public Benchmark(string name, Func<Task> asyncAction, BenchmarkConfig config = null)
+  {
+    Param.RequireNotNull(name, nameof(name));
+    Param.RequireNotNull(asyncAction, nameof(asyncAction));
+
+    this.name = name;
+    this.asyncAction = asyncAction;
+    this.config = config ?? BenchmarkConfig.Default;
+  }
+
   public string Name => name;
 
   public async Task<BenchmarkResults> RunAsync()
@@ -40,11 +60,11 @@ public class Benchmark
     // The leading fraction of batches is dropped as warmup, e.g. 0.1 of 50 batches skips the first
     // 5.
     var warmupStart = (int)(config.WarmupFraction * batchCount);
-    // Each batch total is divided by the iteration count, so every sample is the time of one
-    // iteration.
+    // Each batch total is converted from Stopwatch units to TimeSpan ticks and divided by the
+    // iteration count, so every sample is the time of one iteration.
     return BenchmarkResults.FromTimespanTicks(name, results
       .Skip(warmupStart)
-      .Select(x => x / (double)batchInfo.IterationCount)
+      .Select(x => x * TimeSpan.TicksPerSecond / (double)System.Diagnostics.Stopwatch.Frequency / batchInfo.IterationCount)
       .ToList());
   }
 

@@ -11,6 +11,34 @@ namespace Elvatra.Common.Benchmarking;
 
       public int IterationCount => iterationCount;
 
+      private BenchmarkBatchInfo(int iterationCount, long approxStopwatchTicksPerBatch)
+      {
+        this.iterationCount = iterationCount;
+        this.approxStopwatchTicksPerBatch = approxStopwatchTicksPerBatch;
+        this.stopwatchTicksToIterationTimeSpanTicks = TimeSpan.TicksPerSecond / (double)System.Diagnostics.Stopwatch.Frequency / iterationCount;
+      }
+
+      public static long ToStopwatchTicks(TimeSpan timeSpan)
+      {
+        return (long)(timeSpan.Ticks * (double)System.Diagnostics.Stopwatch.Frequency / TimeSpan.TicksPerSecond);
+      }
+
+      /// <summary>
+      /// How many batches of the calibrated size fill the target time; at least one.
+      /// </summary>
+      public int GetBatchCount(TimeSpan targetTotalRuntime)
+      {
+        return (int)Math.Max(1, Math.Min(int.MaxValue, ToStopwatchTicks(targetTotalRuntime) / Math.Max(1, approxStopwatchTicksPerBatch)));
+      }
+
+      /// <summary>
+      /// TimeSpan ticks per iteration in the calibration batch.
+      /// </summary>
+      public double GetApproximateTimePerIteration()
+      {
+        return approxStopwatchTicksPerBatch * stopwatchTicksToIterationTimeSpanTicks;
+      }
+
       public static async Task<BenchmarkBatchInfo> GetBatchInfo(
         TimeSpan targetBatchTime,
         Func<int, ValueTask<long>> runBatch)

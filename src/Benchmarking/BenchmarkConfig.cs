@@ -7,7 +7,7 @@ namespace Elvatra.Common.Benchmarking;
 /// </summary>
 public class BenchmarkConfig
 {
-  private static BenchmarkConfig @default;
+  private static BenchmarkConfig @default = new BenchmarkConfig(TimeSpan.FromMilliseconds(100), 0.1, TimeSpan.FromSeconds(5));
 
   private readonly TimeSpan minBatchRuntime;
   /// <summary>
@@ -16,7 +16,17 @@ public class BenchmarkConfig
   private readonly double warmupFraction;
   private readonly TimeSpan targetTotalRuntime;
 
-  public static BenchmarkConfig Default { get; }
+  public BenchmarkConfig(TimeSpan minBatchRuntime, double warmupFraction, TimeSpan targetTotalRuntime)
+  {
+    this.minBatchRuntime = minBatchRuntime;
+    this.warmupFraction = warmupFraction;
+    this.targetTotalRuntime = targetTotalRuntime;
+  }
+
+  /// <summary>
+  /// 100 ms batches over 5 s, so about 50 batches, of which the first tenth is warmup.
+  /// </summary>
+  public static BenchmarkConfig Default => @default;
 
   public TimeSpan MinBatchRuntime => minBatchRuntime;
 

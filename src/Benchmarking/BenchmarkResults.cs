@@ -21,6 +21,72 @@ public partial class BenchmarkResults
   private readonly double unitsPerTick;
   private readonly string unit;
 
+  private BenchmarkResults(string benchmarkName, List<double> rawResults, List<double> processedResults)
+  {
+    this.benchmarkName = benchmarkName;
+    this.rawResults = rawResults;
+    this.processedResults = processedResults;
+    mean = processedResults.Average();
+    standardDeviation = processedResults.Count > 1
+      ? Math.Sqrt(processedResults.Sum(x => (x - mean) * (x - mean)) / (processedResults.Count - 1))
+      : 0;
+    (unit, unitsPerTick) = mean switch
+    {
+      >= 1000 => ("s", 0.001),
+      >= 1 => ("ms", 1),
+      >= 0.001 => ("µs", 1000),
+      _ => ("ns", 1000000),
+    };
+  }
+
+  /// <summary>
+  /// Sorts the samples, given in TimeSpan ticks, and keeps them in milliseconds; samples outside
+  /// 1.5 interquartile ranges of the quartiles are set aside as outliers.
+  /// </summary>
+  public static BenchmarkResults FromTimespanTicks(string benchmarkName, List<double> timespanTicks)
+  {
+    Param.RequireNotNullOrEmpty(timespanTicks, nameof(timespanTicks));
+
+    var sorted = timespanTicks.Select(x => x / TimeSpan.TicksPerMillisecond).Order().ToList();
+    double q1 = Percentile(sorted, 25);
+    double q3 = Percentile(sorted, 75);
+    double fence = 1.5 * (q3 - q1);
+    var processed = sorted.Where(x => x >= q1 - fence && x <= q3 + fence).ToList();
+    return new BenchmarkResults(benchmarkName, sorted, processed);
+  }
+
+  public TimeSpan GetNthPercentile(int percentile)
+  {
+    return TimeSpan.FromMilliseconds(Percentile(processedResults, percentile));
+  }
+
+  /// <summary>
+  /// Linear interpolation between the two nearest ranks of a sorted list.
+  /// </summary>
+  private static double Percentile(List<double> sorted, double percentile)
+  {
+    double rank = percentile / 100 * (sorted.Count - 1);
+    int lower = (int)Math.Floor(rank);
+    int upper = (int)Math.Ceiling(rank);
+    return sorted[lower] + (sorted[upper] - sorted[lower]) * (rank - lower);
+  }
+
+  /// <summary>
+  /// The value in the results' unit, with enough decimals to show three significant digits of the
+  /// precision reference; the unit reference is the value the unit was chosen for.
+  /// </summary>
+  private string FormatAppropriatelyPreciseTimeSpanTicks(double value, double unitReference, double precisionReference, string format)
+  {
+    double reference = Math.Abs(Math.Min(unitReference, precisionReference) * unitsPerTick);
+    int decimals = reference > 0 ? Math.Clamp(2 - (int)Math.Floor(Math.Log10(reference)), 0, 6) : 0;
+    return (value * unitsPerTick).ToString(decimals > 0 ? format + "." + new string('0', decimals) : format);
+  }
+
+  private static string FormatFraction(double fraction, string format)
+  {
+    return fraction.ToString(format + ".0%");
+  }
+
   /// <summary>
   /// Standard error of the mean: standard deviation divided by the square root of the sample count.
   /// </summary>

@@ -17,7 +17,7 @@ public class DatabaseConstant
 	/// <summary>
 	/// Backing field for Empty, which all callers share.
 	/// </summary>
-	static readonly DatabaseConstant empty;
+	static readonly DatabaseConstant empty = new DatabaseConstant(string.Empty);
 
 	/// <summary>
 	/// Value is read-only to callers. The DataMember property exists only so serialization can set
@@ -25,12 +25,21 @@ public class DatabaseConstant
 	/// </summary>
 	string value;
 
+	public DatabaseConstant(string value)
+	{
+		this.value = value;
+	}
+
 	/// <summary>
 	/// Hidden from editors because it serves only serialization, under the name "Value".
 	/// </summary>
 	[EditorBrowsable(EditorBrowsableState.Never)]
 	[DataMember(Name="Value")]
-	public string ValueForSerialization { get; set; }
+	public string ValueForSerialization
+	{
+		get => value;
+		set => this.value = value;
+	}
 
 	public string Value => value;
 

@@ -82,6 +82,36 @@ public abstract class DatabaseConstantDescriptionsBase
 		return GetDescription(typeof(T), value, culture);
 	}
 
+	public string GetDescription(Type type, string value, CultureInfo? culture)
+	{
+		return GetValueAndDescription(type, value, culture).Description;
+	}
+
+	/// <summary>
+	/// A null constant, such as the one PrependNull puts first, has an empty description.
+	/// </summary>
+	public string GetDescription<T>(T constant, CultureInfo? culture)
+		where T : DatabaseConstant
+	{
+		return constant is null ? string.Empty : GetDescription(constant.GetType(), constant.Value, culture);
+	}
+
+	/// <summary>
+	/// The pair registered for the exact type, value and culture; an unknown one throws.
+	/// </summary>
+	IValueAndDescription<DatabaseConstant> GetValueAndDescription(Type type, string value, CultureInfo? culture)
+	{
+		Param.RequireNotNull(type, nameof(type));
+
+		culture ??= CultureInfo.InvariantCulture;
+		if (!descriptions.TryGetValue((type, value, culture), out var valueAndDescription))
+		{
+			throw new KeyNotFoundException($"No description for {type.Name} '{value}' in culture '{culture.Name}'.");
+		}
+
+		return valueAndDescription;
+	}
+
 	ValueAndDescription<T> GetValueAndDescription<T>(T constant, CultureInfo? culture)
 		where T : DatabaseConstant
 	{

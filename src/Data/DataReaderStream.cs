@@ -18,13 +18,45 @@ public class DataReaderStream : Stream
 	readonly int columnIndex;
 	int position;
 
-	public override bool CanRead { get; }
+	public DataReaderStream(IDataReader reader, int columnIndex)
+	{
+		Param.RequireNotNull(reader, nameof(reader));
 
-	public override bool CanSeek { get; }
+		this.reader = reader;
+		this.columnIndex = columnIndex;
+	}
 
-	public override bool CanWrite { get; }
+	public override bool CanRead => true;
 
-	public override long Length { get; }
+	public override bool CanSeek => false;
 
-	public override long Position { get; set; }
+	public override bool CanWrite => false;
+
+	/// <summary>
+	/// The length of the field, which the reader reports for a null buffer.
+	/// </summary>
+	public override long Length => reader.GetBytes(columnIndex, 0, null, 0, 0);
+
+	public override long Position
+	{
+		get => position;
+		set => throw new NotSupportedException();
+	}
+
+	public override int Read(byte[] buffer, int offset, int count)
+	{
+		int bytesRead = (int)reader.GetBytes(columnIndex, position, buffer, offset, count);
+		position += bytesRead;
+		return bytesRead;
+	}
+
+	public override void Flush()
+	{
+	}
+
+	public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+
+	public override void SetLength(long value) => throw new NotSupportedException();
+
+	public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
 }

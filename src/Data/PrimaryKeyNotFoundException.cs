@@ -16,6 +16,13 @@ public class PrimaryKeyNotFoundException : Exception
 	readonly Type entityType;
 	readonly int primaryKey;
 
+	public PrimaryKeyNotFoundException(Type entityType, int primaryKey)
+		: base($"{entityType?.Name} with primary key {primaryKey} was not found.")
+	{
+		this.entityType = entityType;
+		this.primaryKey = primaryKey;
+	}
+
 	public Type EntityType => entityType;
 
 	public int PrimaryKey => primaryKey;

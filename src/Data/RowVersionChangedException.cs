@@ -15,6 +15,13 @@ public class RowVersionChangedException : Exception
 	readonly Type entityType;
 	readonly int primaryKey;
 
+	public RowVersionChangedException(Type entityType, int primaryKey)
+		: base($"{entityType?.Name} with primary key {primaryKey} has a row version that does not match.")
+	{
+		this.entityType = entityType;
+		this.primaryKey = primaryKey;
+	}
+
 	public Type EntityType => entityType;
 
 	public int PrimaryKey => primaryKey;
