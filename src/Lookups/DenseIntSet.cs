@@ -15,9 +15,77 @@ internal sealed partial class DenseIntSet
     private readonly int first;
     private readonly BitArray bits;
 
-    public int Count { get; }
+    public DenseIntSet(int[] items)
+    {
+        Param.RequireNotNull(items, nameof(items));
 
-    public bool IsReadOnly { get; }
+        if (items.Length == 0)
+        {
+            bits = new BitArray(0);
+            return;
+        }
+
+        first = items.Min();
+        bits = new BitArray(checked((int)((long)items.Max() - first + 1)));
+        foreach (int item in items)
+        {
+            if (!bits[item - first])
+            {
+                bits[item - first] = true;
+                count++;
+            }
+        }
+    }
+
+    public int Count => count;
+
+    public bool IsReadOnly => true;
+
+    public bool Contains(int item)
+    {
+        long index = (long)item - first;
+        return index >= 0 && index < bits.Length && bits[(int)index];
+    }
+
+    public IEnumerator<int> GetEnumerator()
+    {
+        for (int i = 0; i < bits.Length; i++)
+        {
+            if (bits[i])
+                yield return first + i;
+        }
+    }
+
+    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+
+    public bool IsSubsetOf(IEnumerable<int> other) => new HashSet<int>(this).IsSubsetOf(other);
+
+    public bool IsSupersetOf(IEnumerable<int> other) => other.All(Contains);
+
+    public bool IsProperSubsetOf(IEnumerable<int> other) => new HashSet<int>(this).IsProperSubsetOf(other);
+
+    public bool IsProperSupersetOf(IEnumerable<int> other) => new HashSet<int>(this).IsProperSupersetOf(other);
+
+    public bool Overlaps(IEnumerable<int> other) => other.Any(Contains);
+
+    public bool SetEquals(IEnumerable<int> other) => new HashSet<int>(this).SetEquals(other);
+
+    // The set is read-only: every change throws.
+    public bool Add(int item) => throw new NotSupportedException();
+
+    void ICollection<int>.Add(int item) => throw new NotSupportedException();
+
+    public bool Remove(int item) => throw new NotSupportedException();
+
+    public void Clear() => throw new NotSupportedException();
+
+    public void ExceptWith(IEnumerable<int> other) => throw new NotSupportedException();
+
+    public void IntersectWith(IEnumerable<int> other) => throw new NotSupportedException();
+
+    public void SymmetricExceptWith(IEnumerable<int> other) => throw new NotSupportedException();
+
+    public void UnionWith(IEnumerable<int> other) => throw new NotSupportedException();
 
     public void CopyTo(int[] array, int arrayIndex)
     {

@@ -15,6 +15,7 @@ internal sealed partial class DynamicLookupItemSerializer<T>
     private readonly List<PropertyInfo> properties;
     private readonly long typeHash;
     private readonly Action<ExtendedBinaryWriter, T> serializeItem;
+    private readonly Func<ExtendedBinaryReader, T> deserializeItem;
 
     public DynamicLookupItemSerializer(int serializationVersion)
         : base(serializationVersion)
@@ -234,6 +235,11 @@ internal sealed partial class DynamicLookupItemSerializer<T>
 
 internal sealed class DynamicLookupItemSerializerFactory : LookupItemSerializerFactory
 {
+    public DynamicLookupItemSerializerFactory(int serializationVersion)
+        : base(serializationVersion)
+    {
+    }
+
     public override LookupItemSerializer<T> Create<T>(int lookupId)
         => new DynamicLookupItemSerializer<T>(SerializationVersion);
 }

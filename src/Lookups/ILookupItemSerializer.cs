@@ -30,6 +30,8 @@ public interface ILookupItemSerializer
   /// </summary>
   void Serialize(ExtendedBinaryWriter writer, IList<LookupItem> items);
 
+  LookupItem[] Deserialize(ExtendedBinaryReader reader);
+
   string SchemaDebuggingInformation { get; }
 
   /// <summary>

@@ -1,3 +1,4 @@
+using System.Collections;
 using Elvatra.Common.Utility;
 
 namespace Elvatra.Common.Lookups;
@@ -95,4 +96,20 @@ public abstract partial class LookupIdToTypeMappingBase
     /// This is one past the highest registered id, not the number of registered types.
     /// </summary>
     internal int MaximumLookupId => types.Count;
+
+    IEnumerator IEnumerable.GetEnumerator()
+        => ((IEnumerable<KeyValuePair<int, Type>>)this).GetEnumerator();
+
+    public Type GetTypeForLookupId(int lookupId)
+    {
+        if (lookupId < 0 || lookupId >= types.Count || types[lookupId].Type == null)
+            ThrowNotRegistered(lookupId);
+
+        return types[lookupId].Type;
+    }
+
+    private static void ThrowNotRegistered(int lookupId)
+    {
+        throw new InvalidOperationException("lookupId " + lookupId + " is not registered");
+    }
 }

@@ -32,4 +32,24 @@ public abstract partial class LookupItem
 
     [DataMember]
     public long RowVersionAsLong { get => rowVersionAsLong; set => rowVersionAsLong = value; }
+
+    /// <summary>
+    /// Sorts by default display name, then by primary key; null sorts first.
+    /// </summary>
+    public virtual int CompareTo(LookupItem? other)
+    {
+        if (other is null)
+            return 1;
+
+        int result = string.Compare(DefaultDisplayName, other.DefaultDisplayName, StringComparison.CurrentCulture);
+        return result != 0 ? result : Nullable.Compare(PrimaryKey, other.PrimaryKey);
+    }
+
+    /// <summary>
+    /// Lets the display name be computed again after the item's data changed.
+    /// </summary>
+    internal void ResetDefaultDisplayName()
+    {
+        defaultDisplayName = null;
+    }
 }

@@ -45,6 +45,8 @@ namespace Elvatra.Common.Lookups
             return lookupItems;
         }
 
+        protected abstract T DeserializeItem(ExtendedBinaryReader reader);
+
         protected abstract void SerializeItem(ExtendedBinaryWriter writer, T item);
 
         public void Serialize(ExtendedBinaryWriter writer, IList<LookupItem> items)

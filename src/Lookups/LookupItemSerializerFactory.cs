@@ -6,11 +6,16 @@ namespace Elvatra.Common.Lookups
     /// </summary>
     public abstract class LookupItemSerializerFactory : ILookupItemGenericFactory<ILookupItemSerializer>
     {
-        public static int LatestSerializationVersion { get; }
+        public static int LatestSerializationVersion { get; } = 2;
 
         private readonly int serializationVersion;
 
-        public int SerializationVersion { get; }
+        protected LookupItemSerializerFactory(int serializationVersion)
+        {
+            this.serializationVersion = serializationVersion;
+        }
+
+        public int SerializationVersion => serializationVersion;
 
         public abstract LookupItemSerializer<T> Create<T>(int lookupId) where T : LookupItem, new();
 

@@ -14,6 +14,17 @@ namespace Elvatra.Common.Lookups
         private readonly ISet<int> primaryKeys;
         private readonly LookupItem[] items;
 
+        /// <summary>
+        /// A null primaryKeys means the items replace the whole table.
+        /// </summary>
+        public LookupItemUpdates(int lookupId, Guid version, ISet<int> primaryKeys, LookupItem[] items)
+        {
+            this.lookupId = lookupId;
+            this.version = version;
+            this.primaryKeys = primaryKeys;
+            this.items = items;
+        }
+
         public int LookupId
         {
             get { return this.lookupId; }

@@ -53,6 +53,16 @@ public abstract partial class LookupManagerBase {
     /// </summary>
     private CancellationTokenSource? latestRequestCts;
 
+    /// <summary>
+    /// Refreshes must then run on the creating thread, and the timer posts to its context.
+    /// </summary>
+    protected LookupManagerBase()
+    {
+        this.mainThreadManagedThreadId = Environment.CurrentManagedThreadId;
+        this.synchronizationContext = SynchronizationContext.Current;
+        this.AttachToApplicationExitEvent();
+    }
+
     protected abstract LookupModelBase LookupModelInstance { get; }
 
     protected abstract void AttachToApplicationExitEvent();
@@ -508,4 +518,112 @@ public abstract partial class LookupManagerBase {
     /// after a load.
     /// </summary>
     public TimeSpan ApproximateAge => DateTime.UtcNow - this.lastRefreshUtc;
+
+    private void CheckOnMainThread()
+    {
+        if (Environment.CurrentManagedThreadId != this.mainThreadManagedThreadId)
+        {
+            throw new InvalidOperationException("Lookups must be refreshed on the thread that created the lookup manager");
+        }
+    }
+
+    /// <summary>
+    /// Arms the timer once with the current interval. Its callback is posted to the captured
+    /// context, so the refresh runs on the main thread; without a context there is no timer.
+    /// </summary>
+    private void StartTimer()
+    {
+        var context = this.synchronizationContext;
+        if (context == null)
+        {
+            return;
+        }
+
+        this.timer ??= new System.Threading.Timer(_ => context.Post(this.OnTimerCallback, null));
+        this.timer.Change(this.currentTimerInterval, Timeout.InfiniteTimeSpan);
+    }
+
+    private void StopTimer()
+    {
+        this.timer?.Change(Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
+    }
+
+    /// <summary>
+    /// Doubles the interval, from at least a second, up to a day; never below the specified
+    /// interval.
+    /// </summary>
+    private void BackOffTimer()
+    {
+        var doubled = TimeSpan.FromTicks(Math.Max(this.currentTimerInterval.Ticks, TimeSpan.TicksPerSecond) * 2);
+        var backedOff = doubled < LookupManagerBase.maxTimerInterval ? doubled : LookupManagerBase.maxTimerInterval;
+        this.currentTimerInterval = backedOff > this.specifiedTimerInterval ? backedOff : this.specifiedTimerInterval;
+    }
+
+    private void ResetTimerBackOff()
+    {
+        this.currentTimerInterval = this.specifiedTimerInterval;
+    }
+
+    protected virtual void HandleBackgroundRefreshException(LookupUpdateException ex)
+    {
+        this.LogExceptionAsInformation("Background lookup refresh failed", ex);
+    }
+
+    protected virtual void LogDebug(string message)
+    {
+        System.Diagnostics.Debug.WriteLine(message);
+    }
+
+    protected virtual void LogExceptionAsError(string message, Exception ex)
+    {
+        System.Diagnostics.Trace.TraceError(message + ": " + ex);
+    }
+
+    protected virtual void LogExceptionAsInformation(string message, Exception ex)
+    {
+        System.Diagnostics.Trace.TraceInformation(message + ": " + ex);
+    }
+
+    protected virtual Task AfterRefreshCompleteAsync(bool gotUpdates)
+    {
+        return Task.CompletedTask;
+    }
+
+    private Stream? OpenCacheForWrite()
+    {
+        var file = this.GetCacheFile();
+        if (file == null)
+        {
+            return null;
+        }
+
+        file.Directory!.Create();
+        return file.Open(FileMode.Create, FileAccess.Write, FileShare.None);
+    }
+
+    private Stream? OpenCacheForRead()
+    {
+        var file = this.GetCacheFile();
+        return file != null && file.Exists ? file.OpenRead() : null;
+    }
+
+    /// <summary>
+    /// The cache file under the local application data folder, by application and instance name;
+    /// none when LookupFileName is null.
+    /// </summary>
+    private FileInfo? GetCacheFile()
+    {
+        if (this.LookupFileName == null)
+        {
+            return null;
+        }
+
+        return new FileInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            this.ApplicationName, this.InstanceName, this.LookupFileName));
+    }
+
+    private static string FormatPosition(Stream stream)
+    {
+        return stream.CanSeek ? " (position " + stream.Position + ")" : string.Empty;
+    }
 }

@@ -21,6 +21,79 @@ public abstract partial class LookupModelBase
     private readonly LookupUpdateSerializer lookupUpdateSerializer;
     private readonly object mergeLock = new();
     private bool isAnyDataLoaded;
+
+    /// <summary>
+    /// Items are serialized with the library's own serializers, at the latest format version.
+    /// Subclasses register their collections, then call RegisterMissingLookupCollections.
+    /// </summary>
+    protected LookupModelBase(LookupIdToTypeMappingBase lookupIdToTypeMapping)
+    {
+        Param.RequireNotNull(lookupIdToTypeMapping, nameof(lookupIdToTypeMapping));
+
+        this.lookupIdToTypeMapping = lookupIdToTypeMapping;
+        this.lookupsById = new IMergeableLookupItems[lookupIdToTypeMapping.MaximumLookupId];
+        this.lookupUpdateSerializer = new LookupUpdateSerializer(lookupIdToTypeMapping,
+            new DynamicLookupItemSerializerFactory(LookupItemSerializerFactory.LatestSerializationVersion));
+    }
+
+    protected void RegisterLookupCollection(int lookupId, ILookupItems items)
+    {
+        Param.RequireNotNull(items, nameof(items));
+
+        // Throws for an id the mapping does not know.
+        this.lookupIdToTypeMapping.GetTypeForLookupId(lookupId);
+        if (this.lookupsById[lookupId] != null)
+        {
+            throw new InvalidOperationException("A collection is already registered for lookupId " + lookupId);
+        }
+
+        this.lookupsById[lookupId] = (IMergeableLookupItems)items;
+    }
+
+    private ILookupItems GetLookupItemsUntyped(int lookupId) => this.GetMergeableLookupItems(lookupId);
+
+    private IMergeableLookupItems GetMergeableLookupItems(int lookupId)
+    {
+        if (lookupId < 0 || lookupId >= this.lookupsById.Length || this.lookupsById[lookupId] == null)
+        {
+            throw new InvalidOperationException("No lookup collection is registered for lookupId " + lookupId);
+        }
+
+        return this.lookupsById[lookupId];
+    }
+
+    private IEnumerable<IdAndItems> GetAllMergeableLookupItems()
+    {
+        for (int lookupId = 0; lookupId < this.lookupsById.Length; lookupId++)
+        {
+            if (this.lookupsById[lookupId] != null)
+            {
+                yield return new IdAndItems(lookupId, this.lookupsById[lookupId]);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Asks for the rows newer than those held, per lookup.
+    /// </summary>
+    internal byte[] CreateUpdateRequests()
+    {
+        return LookupUpdateRequestSerializer.Serialize(this.lookupUpdateSerializer.CombinedTypeHash,
+            this.GetAllMergeableLookupItems()
+                .Select(x => new LookupUpdateRequest(x.LookupId, x.Items.GreatestRowVersion, x.Items.TableVersion))
+                .ToList());
+    }
+
+    /// <summary>
+    /// Asks for every lookup in full.
+    /// </summary>
+    internal byte[] CreateForceFullUpdateRequests()
+    {
+        return LookupUpdateRequestSerializer.Serialize(this.lookupUpdateSerializer.CombinedTypeHash,
+            this.GetAllMergeableLookupItems()
+                .Select(x => new LookupUpdateRequest(x.LookupId, 0, Guid.Empty))
+                .ToList());
+    }
     
     /// <summary>
     /// Creates collections only for ids that have none yet, so collections registered earlier are
@@ -140,12 +213,18 @@ public abstract partial class LookupModelBase
     }
 
     private readonly struct IdAndItems {
+
+        public IdAndItems(int lookupId, IMergeableLookupItems items)
+        {
+            this.LookupId = lookupId;
+            this.Items = items;
+        }
         
         public int LookupId { get; }
         public IMergeableLookupItems Items { get; }
     }
     
-    internal LookupUpdateSerializer LookupUpdateSerializer { get; }
+    internal LookupUpdateSerializer LookupUpdateSerializer => this.lookupUpdateSerializer;
 
     [EditorBrowsable(EditorBrowsableState.Never)]
     public void SerializeData(Stream stream)
@@ -240,7 +319,7 @@ public abstract partial class LookupModelBase
     /// True when any collection reports data changed without a table version update, which makes
     /// RefreshCoreAsync request another update.
     /// </summary>
-    internal bool HasAnyNeedingFullUpdate => this.lookupsById.Any( x => x != null && x.HasDataModifiedWithoutTableVersionUpdate );
+    internal bool HasAnyNeedingFullUpdate => this.lookupsById.Any( x => x != null && x.NeedsFullUpdate );
     public bool IsAnyDataLoaded => this.isAnyDataLoaded;
     public object MergeLock => this.mergeLock;
 

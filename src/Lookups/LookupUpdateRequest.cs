@@ -17,6 +17,13 @@ class LookupUpdateRequest
 	readonly long minimumRowVersion;
 	readonly Guid tableVersion;
 
+	public LookupUpdateRequest(int lookupId, long minimumRowVersion, Guid tableVersion)
+	{
+		this.lookupId = lookupId;
+		this.minimumRowVersion = minimumRowVersion;
+		this.tableVersion = tableVersion;
+	}
+
 	/// <summary>
 	/// Gets the lookup identifier.
 	/// </summary>

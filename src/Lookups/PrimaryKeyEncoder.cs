@@ -36,4 +36,22 @@ static class PrimaryKeyEncoder
 		using var reader = new ExtendedBinaryReader(stream, Encoding.UTF8, leaveOpen: true);
 		return Read(reader);
 	}
+
+	/// <summary>
+	/// The count, then each item's primary key.
+	/// </summary>
+	public static void Write(ExtendedBinaryWriter writer, IList<LookupItem> allItems)
+	{
+		writer.Write(allItems.Count);
+		foreach (var item in allItems)
+			writer.Write(item.PrimaryKey.GetValueOrDefault());
+	}
+
+	public static int[] Read(ExtendedBinaryReader reader)
+	{
+		var keys = new int[reader.ReadInt32()];
+		for (int i = 0; i < keys.Length; i++)
+			keys[i] = reader.ReadInt32();
+		return keys;
+	}
 }

@@ -16,5 +16,29 @@ sealed class SynchronizationContextTaskScheduler : TaskScheduler
 	readonly SendOrPostCallback sendOrPostCallback;
 	readonly SynchronizationContext synchronizationContext;
 
-	public override int MaximumConcurrencyLevel { get; }
+	public SynchronizationContextTaskScheduler(SynchronizationContext synchronizationContext)
+	{
+		this.synchronizationContext = synchronizationContext ?? throw new ArgumentNullException(nameof(synchronizationContext));
+		this.sendOrPostCallback = state => TryExecuteTask((Task)state!);
+	}
+
+	/// <summary>
+	/// The context runs one task at a time.
+	/// </summary>
+	public override int MaximumConcurrencyLevel => 1;
+
+	protected override void QueueTask(Task task)
+	{
+		synchronizationContext.Post(sendOrPostCallback, task);
+	}
+
+	protected override bool TryExecuteTaskInline(Task task, bool taskWasPreviouslyQueued)
+	{
+		return SynchronizationContext.Current == synchronizationContext && TryExecuteTask(task);
+	}
+
+	protected override IEnumerable<Task> GetScheduledTasks()
+	{
+		return Enumerable.Empty<Task>();
+	}
 }

@@ -29,6 +29,53 @@ readonly struct WeakListenerList
 
 	public int Count => weakListeners.Count;
 
+	WeakListenerList(List<WeakListener> weakListeners)
+	{
+		this.weakListeners = weakListeners;
+	}
+
+	public static WeakListenerList Create() => new WeakListenerList(new List<WeakListener>());
+
+	/// <summary>
+	/// The list holds the action weakly; the returned handle keeps it alive and, when disposed,
+	/// disconnects it.
+	/// </summary>
+	public LifetimeHandle Add(Action action)
+	{
+		Param.RequireNotNull(action, nameof(action));
+
+		var listener = new WeakListener(new WeakReference<Action>(action));
+		lock (weakListeners)
+		{
+			weakListeners.Add(listener);
+		}
+		return new LifetimeHandle(action, listener);
+	}
+
+	public void Notify()
+	{
+		foreach (var action in GetActions())
+			action();
+	}
+
+	/// <summary>
+	/// The live actions; entries whose action is gone are removed here.
+	/// </summary>
+	public IList<Action> GetActions()
+	{
+		var actions = new List<Action>();
+		lock (weakListeners)
+		{
+			weakListeners.RemoveAll(listener => !listener.TryGetAction(out _));
+			foreach (var listener in weakListeners)
+			{
+				if (listener.TryGetAction(out var action))
+					actions.Add(action);
+			}
+		}
+		return actions;
+	}
+
 	/// <summary>
 	/// Wraps a weak reference so a listener never keeps the target of its action alive.
 	/// </summary>
@@ -43,5 +90,12 @@ readonly struct WeakListenerList
 				return weakReference.TryGetTarget(out _);
 			}
 		}
+
+		public bool TryGetAction(out Action action) => weakReference.TryGetTarget(out action!);
+
+		/// <summary>
+		/// Lets go of the action, so the list drops this entry at its next walk.
+		/// </summary>
+		public void Disconnect() => weakReference.SetTarget(null!);
 	}
 }
