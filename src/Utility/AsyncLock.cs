@@ -36,7 +36,7 @@ namespace Elvatra.Common.Utility
             return wait.ContinueWith(
                 (_, state) => (IDisposable)state,
                 this.completedReleaserTask.Result,
-                cancellationToken,
+                CancellationToken.None,
                 TaskContinuationOptions.ExecuteSynchronously | TaskContinuationOptions.OnlyOnRanToCompletion,
                 TaskScheduler.Default);
         }
