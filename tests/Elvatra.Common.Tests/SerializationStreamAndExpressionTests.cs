@@ -36,6 +36,8 @@ public class SerializationStreamAndExpressionTests
             Assert.NotSame(order, copy);
             Assert.Equal((7, order.Day, order.At, 2.0), (copy.Id, copy.Day, copy.At, ((Circle)copy.Shape).Radius));
         }
+        Assert.Equal(order.Day, SerializationUtility.FromString<DateOnly>(SerializationUtility.ToString(order.Day)));
+        Assert.Equal(order.At, SerializationUtility.Clone(order.At));
         Assert.Contains(Environment.NewLine, SerializationUtility.ToFormattedString(order, known));
         Assert.DoesNotContain(Environment.NewLine, SerializationUtility.ToString(order, known));
         Assert.Null(SerializationUtility.ToByteArray<Order>(null));
