@@ -97,19 +97,26 @@ public abstract class DatabaseConstantDescriptionsBase
 	}
 
 	/// <summary>
-	/// The pair registered for the exact type, value and culture; an unknown one throws.
+	/// The pair registered for the exact type and value in the culture or the nearest of its
+	/// parents, up to the invariant culture; an unknown one throws.
 	/// </summary>
 	IValueAndDescription<DatabaseConstant> GetValueAndDescription(Type type, string value, CultureInfo? culture)
 	{
 		Param.RequireNotNull(type, nameof(type));
 
 		culture ??= CultureInfo.InvariantCulture;
-		if (!descriptions.TryGetValue((type, value, culture), out var valueAndDescription))
+		for (var current = culture; ; current = current.Parent)
 		{
-			throw new KeyNotFoundException($"No description for {type.Name} '{value}' in culture '{culture.Name}'.");
-		}
+			if (descriptions.TryGetValue((type, value, current), out var valueAndDescription))
+			{
+				return valueAndDescription;
+			}
 
-		return valueAndDescription;
+			if (current.Equals(CultureInfo.InvariantCulture))
+			{
+				throw new KeyNotFoundException($"No description for {type.Name} '{value}' in culture '{culture.Name}'.");
+			}
+		}
 	}
 
 	ValueAndDescription<T> GetValueAndDescription<T>(T constant, CultureInfo? culture)

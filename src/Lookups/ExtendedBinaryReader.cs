@@ -48,6 +48,16 @@ public class ExtendedBinaryReader : BinaryReader
 
     public decimal? ReadNullableDecimal() => ReadBoolean() ? ReadDecimal() : null;
 
+    public char? ReadNullableChar() => ReadBoolean() ? ReadChar() : null;
+
+    public sbyte? ReadNullableSByte() => ReadBoolean() ? ReadSByte() : null;
+
+    public ushort? ReadNullableUInt16() => ReadBoolean() ? ReadUInt16() : null;
+
+    public uint? ReadNullableUInt32() => ReadBoolean() ? ReadUInt32() : null;
+
+    public ulong? ReadNullableUInt64() => ReadBoolean() ? ReadUInt64() : null;
+
     public DateTime? ReadNullableDateTime() => ReadBoolean() ? ReadDateTime() : null;
 
     public Guid? ReadNullableGuid() => ReadBoolean() ? ReadGuid() : null;

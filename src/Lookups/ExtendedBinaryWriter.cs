@@ -62,6 +62,16 @@ public class ExtendedBinaryWriter : BinaryWriter
 
     public void WriteNullable(decimal? value) { if (WriteHasValue(value.HasValue)) base.Write(value.GetValueOrDefault()); }
 
+    public void WriteNullable(char? value) { if (WriteHasValue(value.HasValue)) base.Write(value.GetValueOrDefault()); }
+
+    public void WriteNullable(sbyte? value) { if (WriteHasValue(value.HasValue)) base.Write(value.GetValueOrDefault()); }
+
+    public void WriteNullable(ushort? value) { if (WriteHasValue(value.HasValue)) base.Write(value.GetValueOrDefault()); }
+
+    public void WriteNullable(uint? value) { if (WriteHasValue(value.HasValue)) base.Write(value.GetValueOrDefault()); }
+
+    public void WriteNullable(ulong? value) { if (WriteHasValue(value.HasValue)) base.Write(value.GetValueOrDefault()); }
+
     public void WriteNullable(DateTime? value) { if (WriteHasValue(value.HasValue)) Write(value.GetValueOrDefault()); }
 
     public void WriteNullable(Guid? value) { if (WriteHasValue(value.HasValue)) Write(value.GetValueOrDefault()); }

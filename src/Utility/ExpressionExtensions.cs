@@ -48,10 +48,6 @@ namespace Elvatra.Common.Utility
         }
 
         /// <summary>
-        /// Tries the cheap evaluation first and falls back to the slow one only when the fast path
-        /// reports the sentinel rather than throwing.
-        /// </summary>
-        /// <summary>
         /// Evaluates an expression with no free parameters; a parameterless lambda gives the result of invoking it.
         /// </summary>
         public static object Evaluate(this Expression expression)
@@ -59,6 +55,10 @@ namespace Elvatra.Common.Utility
             return Evaluate(expression, Array.Empty<object>());
         }
 
+        /// <summary>
+        /// Tries the cheap evaluation first and falls back to the slow one only when the fast path
+        /// reports the sentinel rather than throwing.
+        /// </summary>
         private static object Evaluate(this Expression expression, object[] args)
         {
             Param.RequireNotNull(expression, nameof(expression));
@@ -100,7 +100,8 @@ namespace Elvatra.Common.Utility
                     return index >= 0 ? args[index] : CouldNotEvaluate;
                 }
 
-                return FastEvaluateNoThrow(lambda.Body, Array.Empty<object>());
+                // A body that is itself a lambda is the result, not a call: the slow path builds it.
+                return lambda.Body is LambdaExpression ? CouldNotEvaluate : FastEvaluateNoThrow(lambda.Body, Array.Empty<object>());
             }
 
             switch (expression)
@@ -343,7 +344,7 @@ namespace Elvatra.Common.Utility
                     return base.VisitMethodCall(node);
                 }
 
-                LambdaExpression lambda = GetLambda(node.Arguments[0]);
+                LambdaExpression lambda = GetLambda(node.Arguments[0]) ?? Evaluate(node.Arguments[0]) as LambdaExpression;
                 if (lambda == null)
                 {
                     throw new InvalidOperationException("PseudoInvoke target is not a lambda expression: " + node.Arguments[0]);

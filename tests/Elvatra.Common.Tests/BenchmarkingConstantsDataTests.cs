@@ -95,7 +95,9 @@ public class BenchmarkingConstantsDataTests
         var list = descriptions.GetValuesWithDescriptions(OrderStatus.All, CultureInfo.GetCultureInfo("de"));
         Assert.Equal(new[] { "Offen", "Geschlossen" }, list.Select(v => v.Description));
         Assert.Same(list, descriptions.GetValuesWithDescriptions(OrderStatus.All, CultureInfo.GetCultureInfo("de")));
-        Assert.Throws<KeyNotFoundException>(() => descriptions.GetDescription<OrderStatus>("O", CultureInfo.GetCultureInfo("fr")));
+        Assert.Equal("Offen", descriptions.GetDescription<OrderStatus>("O", CultureInfo.GetCultureInfo("de-AT")));
+        Assert.Equal("Open", descriptions.GetDescription<OrderStatus>("O", CultureInfo.GetCultureInfo("fr")));
+        Assert.Throws<KeyNotFoundException>(() => descriptions.GetDescription<OrderStatus>("X", CultureInfo.GetCultureInfo("fr")));
     }
 
     record Person(string Name, int Age, byte[] Photo);

@@ -31,6 +31,7 @@ public class Shape : LookupItem
     [DataMember] public decimal? Area { get; set; }
     [DataMember] public bool Round { get; set; }
     [DataMember] public int[] Corners { get; set; }
+    [DataMember] public uint? Code { get; set; }
     public override int? PrimaryKey => ShapeId;
     public override byte[] RowVersion { get; set; }
     protected override string GetDefaultDisplayName() => Name ?? "";

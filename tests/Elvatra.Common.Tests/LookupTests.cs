@@ -59,7 +59,7 @@ public class LookupTests
         var source = LoadedModel(C(1, "Red"), C(2, null));
         source.MergeUpdates(new MemoryStream(FakeLookupServer.Response(server.Serializer, (1, Guid.NewGuid(), null, new LookupItem[]
         {
-            new Shape { ShapeId = 7, Name = "Disc", Created = new DateTime(2024, 2, 29, 10, 0, 0, DateTimeKind.Utc), Token = Guid.NewGuid(), Area = 3.14m, Round = true, Corners = new[] { 1, 2 } },
+            new Shape { ShapeId = 7, Name = "Disc", Created = new DateTime(2024, 2, 29, 10, 0, 0, DateTimeKind.Utc), Token = Guid.NewGuid(), Area = 3.14m, Round = true, Corners = new[] { 1, 2 }, Code = 9 },
             new Shape { ShapeId = 8, Name = "Blob" },
         }))));
         var data = new MemoryStream();
@@ -71,13 +71,14 @@ public class LookupTests
         Assert.Equal(new[] { null, "Red" }, target.Colors.WithoutNull.Select(c => c.Name));
         var disc = target.Shapes.FindByPrimaryKey(7);
         var original = source.Shapes.FindByPrimaryKey(7);
-        Assert.Equal((original.Created, original.Token, original.Area, original.Round), (disc.Created, disc.Token, disc.Area, disc.Round));
+        Assert.Equal((original.Created, original.Token, original.Area, original.Round, original.Code), (disc.Created, disc.Token, disc.Area, disc.Round, disc.Code));
         Assert.Equal(DateTimeKind.Utc, disc.Created.Kind);
         Assert.Equal(new[] { 1, 2 }, disc.Corners);
         var blob = target.Shapes.FindByPrimaryKey(8);
         Assert.Null(blob.Token);
         Assert.Null(blob.Area);
         Assert.Null(blob.Corners);
+        Assert.Null(blob.Code);
         Assert.False(target.HasAnyNeedingFullUpdate);
         Assert.Equal(source.DebuggingInformation["Color.TypeHash"], target.DebuggingInformation["Color.TypeHash"]);
 

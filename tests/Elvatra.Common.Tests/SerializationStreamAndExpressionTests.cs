@@ -68,6 +68,8 @@ public class SerializationStreamAndExpressionTests
     public class Base { public int X { get; set; } }
     public class Derived : Base { public int Y { get; set; } }
 
+    static Expression<Func<int, int>> AddTen() => x => x + 10;
+
     [Fact]
     public void ExpressionHelpersEvaluateInlineAndCombine()
     {
@@ -89,6 +91,10 @@ public class SerializationStreamAndExpressionTests
         Assert.Equal("((5 + 1) + 1)", inlined.Body.ToString());
         Assert.Equal("((5 + 1) + 1)", invoked.BetaReduce().Body.ToString());
         Assert.Throws<NotSupportedException>(() => addOne.PseudoInvoke(1));
+        Expression<Func<int>> returned = () => AddTen().PseudoInvoke(5);
+        Assert.Equal(15, returned.RemovePseudoInvoke(true).Evaluate());
+        Expression<Func<Func<int>>> nested = () => () => 5;
+        Assert.Equal(5, nested.Evaluate()());
 
         Expression<Func<Derived, Base>> first = p => new Base { X = p.X };
         Expression<Func<Derived, Derived>> second = p => new Derived { Y = p.Y };

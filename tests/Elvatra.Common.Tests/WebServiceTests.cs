@@ -92,6 +92,7 @@ public class WebServiceTests : IDisposable
                 context.Response.StatusCode = 400;
             }
             context.Response.ContentType = DataContractServiceConstants.ContentType;
+            context.Response.ContentLength64 = reply.Length;
             await context.Response.OutputStream.WriteAsync(reply);
             context.Response.Close();
         }
