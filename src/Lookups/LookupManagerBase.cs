@@ -124,9 +124,8 @@ public abstract partial class LookupManagerBase {
             return false;
         }
 
-        // Read before the version check, so the refresh time is taken from the cache even when the
-        // version then fails.
-        this.lastRefreshUtc = r.ReadDateTime();
+        // Kept only once the version matches, so a rejected cache leaves the refresh time alone.
+        var lastRefreshUtc = r.ReadDateTime();
         var v = r.ReadString();
         
         if (v != this.VersionInformation)
@@ -136,6 +135,7 @@ public abstract partial class LookupManagerBase {
             return false;
         }
         
+        this.lastRefreshUtc = lastRefreshUtc;
         return true;
     }
 #endregion properties and fields

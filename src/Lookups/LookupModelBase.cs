@@ -324,7 +324,7 @@ public abstract partial class LookupModelBase
     public object MergeLock => this.mergeLock;
 
     internal int TotalListenerCount => this.GetAllMergeableLookupItems().Sum(x => x.Items.TotalListenerCount);
-    internal int MaxListenerCount => this.GetAllMergeableLookupItems().Sum(x => x.Items.MaxListenerCount);
+    internal int MaxListenerCount => this.GetAllMergeableLookupItems().Select(x => x.Items.MaxListenerCount).DefaultIfEmpty().Max();
 
     [EditorBrowsable(EditorBrowsableState.Never)]
     public string SchemaDebuggingInformation { get; } = "unknown";

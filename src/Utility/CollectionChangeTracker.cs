@@ -454,7 +454,7 @@ public sealed class CollectionChangeTracker<T> : INotifyPropertyChanged
         // The view gets every event, including those raised while change tracking is suspended, so
         // it stays in step with items.
         itemsView.HandleEvent(e, shouldRaiseEvents);
-        if (!isChangeTrackingSuspended && shouldRaiseEvents)
+        if (!isChangeTrackingSuspended)
         {
             foreach (var item in removedItems)
             {

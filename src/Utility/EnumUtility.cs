@@ -190,10 +190,10 @@ public static class EnumUtility
       public static string? GetStringByEnumValue(TEnum value) => stringsByEnumValue.GetValueOrDefault(value);
 
       /// <summary>
-      /// If two names share a value, Enum.GetValues lists it twice and ToDictionary throws, so this
-      /// type can't be used for such enums.
+      /// If two names share a value, Enum.GetValues lists it twice, so the values are made distinct
+      /// first and the value gets the one name Enum.ToString gives it.
       /// </summary>
-      private static readonly Dictionary<TEnum, string> stringsByEnumValue = GetValues<TEnum>().ToDictionary(fi => fi, fi => fi.ToString());
+      private static readonly Dictionary<TEnum, string> stringsByEnumValue = GetValues<TEnum>().Distinct().ToDictionary(fi => fi, fi => fi.ToString());
    }
 
    /// <summary>

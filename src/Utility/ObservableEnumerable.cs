@@ -74,8 +74,8 @@ namespace Elvatra.Common.Utility
 
 		void AddSources(ObservableSourceNode toAdd)
 		{
-			// Without sources of our own, share the passed list as is
-			if (sources == null)
+			// Without sources of our own and no listener yet, share the passed list as is
+			if (sources == null && weakListener == null)
 			{
 				// The node list is reused rather than copied; AddSource only ever prepends, so the
 				// shared tail is never changed.

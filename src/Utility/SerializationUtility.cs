@@ -223,7 +223,7 @@ public static partial class SerializationUtility
 	public static string EnumToString<T>(T value)
 		where T : struct, Enum
 	{
-		// The zero value maps to null, not to its name.
+		// A zero value with an empty name maps to null.
 		return EnumValuesHolder<T>.GetStringByValue(value);
 	}
 
@@ -743,9 +743,9 @@ public static partial class SerializationUtility
 		#region Public Member Functions
 		public static string GetStringByValue(T value)
 		{
-			// The zero value is checked first, since it may be left out of the map; any value with
-			// no entry throws KeyNotFoundException.
-			return !EqualityComparer<T>.Default.Equals(value, default(T)) ? stringByEnumValue[value] : null;
+			// The zero value is checked first, since it may be left out of the map and then gives
+			// null; any other value with no entry throws KeyNotFoundException.
+			return !EqualityComparer<T>.Default.Equals(value, default(T)) ? stringByEnumValue[value] : stringByEnumValue.GetValueOrDefault(value);
 		}
 		public static bool TryGetValueByString(string valueString, out T value)
 		{

@@ -51,6 +51,9 @@ public class MustAllBeValidRule<T> : ValidationRule<T>
 
         foreach (object obj in value)
         {
+            // A null element has no type and so no rules to run.
+            if (obj == null) continue;
+
             // Rules are chosen by the element's actual type, so derived items get their own rules.
             Type objType = obj.GetType();
 

@@ -185,6 +185,9 @@ public class ObservableTests
         collection.Reset(collection);
         Assert.Equal(new[] { "c" }, collection);
         Assert.Equal(NotifyCollectionChangedAction.Reset, events.Last());
+        var onePass = new Queue<string>(new[] { "x", "y", "z" });
+        collection.Reset(Enumerable.Range(0, 3).Select(_ => onePass.Dequeue()), true);
+        Assert.Equal(new[] { "x", "y", "z" }, collection);
         var resetOnly = new ResetOnlyCollection<int>();
         Assert.Throws<NotSupportedException>(() => resetOnly.Add(1));
         resetOnly.Reset(new[] { 1, 2 });

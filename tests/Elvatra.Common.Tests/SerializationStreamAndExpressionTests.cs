@@ -21,6 +21,7 @@ public class SerializationStreamAndExpressionTests
     public class Plain { public int X { get; set; } }
 
     public enum Color { None = 0, [EnumMember(Value = "r")] Red = 1, Blue = 2 }
+    public enum Mark { [EnumMember(Value = "")] Unset, Set }
 
     [Fact]
     public void DataContractRoundTrips()
@@ -46,7 +47,8 @@ public class SerializationStreamAndExpressionTests
         Assert.ThrowsAny<SerializationException>(() => SerializationUtility.ToString(order));
 
         Assert.Equal("r", SerializationUtility.EnumToString(Color.Red));
-        Assert.Null(SerializationUtility.EnumToString(Color.None));
+        Assert.Equal("None", SerializationUtility.EnumToString(Color.None));
+        Assert.Null(SerializationUtility.EnumToString(Mark.Unset));
         Assert.Equal(Color.Blue, SerializationUtility.EnumFromString<Color>("Blue"));
         Assert.False(SerializationUtility.TryEnumFromString<Color>("x", out _));
     }

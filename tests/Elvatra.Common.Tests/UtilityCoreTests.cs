@@ -10,6 +10,7 @@ namespace Elvatra.Common.Tests;
 public class UtilityCoreTests
 {
     enum Size { [Description("Small")] S, M }
+    enum Alias { One = 1, Uno = 1 }
 
     [Fact]
     public void ParamGuardsThrowTheRightExceptions()
@@ -65,6 +66,7 @@ public class UtilityCoreTests
         Assert.Equal(2, EnumUtility.GetValues<Size>().Count);
         Assert.Equal(Size.M, EnumUtility.Parse<Size>("m", true));
         Assert.Equal("M", EnumUtility.ToString(Size.M));
+        Assert.Contains(EnumUtility.ToString(Alias.Uno), new[] { "One", "Uno" });
         Assert.NotNull(EnumUtility.GetAttributeForUntypedEnumValue<DescriptionAttribute>(Size.S));
     }
 
