@@ -10,7 +10,7 @@ public partial class BenchmarkResults
   /// <summary>
   /// One entry per kept batch; the count of this list is TotalCount.
   /// </summary>
-  private readonly List<double> rawResults; // timespan ticks per each result - mostly raw data, but outliers omitted if PreprocessingParams allows it
+  private readonly List<double> rawResults; // milliseconds per iteration, sorted, outliers included
   /// <summary>
   /// Min and max read the first and last entries, so this list is expected to be sorted ascending
   /// and non-empty.
@@ -18,7 +18,7 @@ public partial class BenchmarkResults
   private readonly List<double> processedResults;
   private readonly double mean;
   private readonly double standardDeviation;
-  private readonly double unitsPerTick;
+  private readonly double unitsPerMillisecond;
   private readonly string unit;
 
   private BenchmarkResults(string benchmarkName, List<double> rawResults, List<double> processedResults)
@@ -30,7 +30,7 @@ public partial class BenchmarkResults
     standardDeviation = processedResults.Count > 1
       ? Math.Sqrt(processedResults.Sum(x => (x - mean) * (x - mean)) / (processedResults.Count - 1))
       : 0;
-    (unit, unitsPerTick) = mean switch
+    (unit, unitsPerMillisecond) = mean switch
     {
       >= 1000 => ("s", 0.001),
       >= 1 => ("ms", 1),
@@ -75,11 +75,11 @@ public partial class BenchmarkResults
   /// The value in the results' unit, with enough decimals to show three significant digits of the
   /// precision reference; the unit reference is the value the unit was chosen for.
   /// </summary>
-  private string FormatAppropriatelyPreciseTimeSpanTicks(double value, double unitReference, double precisionReference, string format)
+  private string FormatAppropriatelyPreciseMilliseconds(double value, double unitReference, double precisionReference, string format)
   {
-    double reference = Math.Abs(Math.Min(unitReference, precisionReference) * unitsPerTick);
+    double reference = Math.Abs(Math.Min(unitReference, precisionReference) * unitsPerMillisecond);
     int decimals = reference > 0 ? Math.Clamp(2 - (int)Math.Floor(Math.Log10(reference)), 0, 6) : 0;
-    return (value * unitsPerTick).ToString(decimals > 0 ? format + "." + new string('0', decimals) : format);
+    return (value * unitsPerMillisecond).ToString(decimals > 0 ? format + "." + new string('0', decimals) : format);
   }
 
   private static string FormatFraction(double fraction, string format)
@@ -93,12 +93,11 @@ public partial class BenchmarkResults
   private double StandardError => standardDeviation / Math.Sqrt(TotalCount);
 
   /// <summary>
-  /// Despite the name, this value is in milliseconds, matching how Mean and StandardDeviation
-  /// convert.
+  /// In milliseconds, matching how Mean and StandardDeviation convert.
   /// </summary>
-  private double InterquartileRangeTicks => InterquartileRange.TotalMilliseconds;
+  private double InterquartileRangeMilliseconds => InterquartileRange.TotalMilliseconds;
 
-  private double MedianTicks => Median.TotalMilliseconds;
+  private double MedianMilliseconds => Median.TotalMilliseconds;
 
   public int TotalCount => rawResults.Count;
 
@@ -110,7 +109,7 @@ public partial class BenchmarkResults
   /// Divides the standard error by the median rather than the mean; a zero median gives infinity or
   /// NaN.
   /// </summary>
-  public double RelativeStandardError => StandardError / MedianTicks;
+  public double RelativeStandardError => StandardError / MedianMilliseconds;
 
   /// <summary>
   /// Zero mean yields infinity or NaN under double arithmetic.
@@ -132,29 +131,29 @@ public partial class BenchmarkResults
 
   public TimeSpan Quartile3 => GetNthPercentile(75);
 
-  public string MeanFormatted => $"{FormatAppropriatelyPreciseTimeSpanTicks(mean, mean, mean, "00")} {unit}";
+  public string MeanFormatted => $"{FormatAppropriatelyPreciseMilliseconds(mean, mean, mean, "00")} {unit}";
 
-  public string MedianFormatted => $"{FormatAppropriatelyPreciseTimeSpanTicks(MedianTicks, MedianTicks, MedianTicks, "00")} {unit}";
+  public string MedianFormatted => $"{FormatAppropriatelyPreciseMilliseconds(MedianMilliseconds, MedianMilliseconds, MedianMilliseconds, "00")} {unit}";
 
-  public string StandardDeviationFormatted => $"{FormatAppropriatelyPreciseTimeSpanTicks(standardDeviation, standardDeviation, standardDeviation, "00")} {unit}";
+  public string StandardDeviationFormatted => $"{FormatAppropriatelyPreciseMilliseconds(standardDeviation, standardDeviation, standardDeviation, "00")} {unit}";
 
   public string CoefficientOfVariationFormatted => $"{FormatFraction(CoefficientOfVariation, "00")} ({StandardDeviationFormatted} for {MeanFormatted})";
 
   /// <summary>
-  /// The standard error here is scaled by unitsPerTick without the precise formatting used
+  /// The standard error here is scaled by unitsPerMillisecond without the precise formatting used
   /// elsewhere.
   /// </summary>
-  public string RelativeStandardErrorFormatted => $"{FormatFraction(RelativeStandardError, "00")} ({StandardError * unitsPerTick} {unit} for {MedianFormatted})";
+  public string RelativeStandardErrorFormatted => $"{FormatFraction(RelativeStandardError, "00")} ({StandardError * unitsPerMillisecond} {unit} for {MedianFormatted})";
 
-  public string Quartile1Formatted => $"{FormatAppropriatelyPreciseTimeSpanTicks(Quartile1.TotalMilliseconds, Quartile3.TotalMilliseconds, Quartile3.TotalMilliseconds, "00")} {unit}";
+  public string Quartile1Formatted => $"{FormatAppropriatelyPreciseMilliseconds(Quartile1.TotalMilliseconds, Quartile3.TotalMilliseconds, Quartile3.TotalMilliseconds, "00")} {unit}";
 
-  public string Quartile3Formatted => $"{FormatAppropriatelyPreciseTimeSpanTicks(Quartile3.TotalMilliseconds, Quartile3.TotalMilliseconds, Quartile3.TotalMilliseconds, "00")} {unit}";
+  public string Quartile3Formatted => $"{FormatAppropriatelyPreciseMilliseconds(Quartile3.TotalMilliseconds, Quartile3.TotalMilliseconds, Quartile3.TotalMilliseconds, "00")} {unit}";
 
-  public string MinFormatted => $"{FormatAppropriatelyPreciseTimeSpanTicks(processedResults[0], processedResults[^1], processedResults[^1], "00")} {unit}";
+  public string MinFormatted => $"{FormatAppropriatelyPreciseMilliseconds(processedResults[0], processedResults[^1], processedResults[^1], "00")} {unit}";
 
-  public string MaxFormatted => $"{FormatAppropriatelyPreciseTimeSpanTicks(processedResults[^1], processedResults[^1], processedResults[^1], "00")} {unit}";
+  public string MaxFormatted => $"{FormatAppropriatelyPreciseMilliseconds(processedResults[^1], processedResults[^1], processedResults[^1], "00")} {unit}";
 
-  public string InterquartileRangeFormatted => $"{FormatAppropriatelyPreciseTimeSpanTicks(InterquartileRangeTicks, InterquartileRangeTicks, InterquartileRangeTicks, "00")} {unit}";
+  public string InterquartileRangeFormatted => $"{FormatAppropriatelyPreciseMilliseconds(InterquartileRangeMilliseconds, InterquartileRangeMilliseconds, InterquartileRangeMilliseconds, "00")} {unit}";
 
   /// <summary>
   /// IQR expressed as a fraction of Q3, e.g. Q1 8 and Q3 10 give 0.2.
