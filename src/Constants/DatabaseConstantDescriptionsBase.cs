@@ -129,7 +129,7 @@ public abstract class DatabaseConstantDescriptionsBase
 			return null!;
 		}
 
-		return (ValueAndDescription<T>)(object)GetValueAndDescription(typeof(T), constant.Value, culture);
+		return (ValueAndDescription<T>)GetValueAndDescription(typeof(T), constant.Value, culture);
 	}
 
 	/// <summary>
