@@ -19,6 +19,6 @@ namespace Elvatra.Common.WebServices
         /// <summary>
         /// Responses whose media type differs from this are rejected by the base caller.
         /// </summary>
-        public override string ContentType => "application/vnd.elvatra-binxml";
+        public override string ContentType => DataContractServiceConstants.ContentType;
     }
 }
