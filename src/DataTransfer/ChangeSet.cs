@@ -16,7 +16,7 @@ namespace Elvatra.Common.DataTransfer;
 public static class ChangeSet
 {
 	/// <summary>
-	/// Creates a change set from one untyped collection of new items.
+	/// Creates a change set from one collection of new items.
 	/// </summary>
 	/// <typeparam name="T">Item type.</typeparam>
 	/// <param name="items">New items.</param>
