@@ -15,7 +15,7 @@ public class DelegateValidationRule<T> : ValidationRule<T>
     /// must build its own message.
     /// </summary>
     public DelegateValidationRule(Func<T, ValidationError> getError)
-        : base((string)null, null)
+        : base(null, null)
     {
         Param.RequireNotNull(getError, nameof(getError));
 

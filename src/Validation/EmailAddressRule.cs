@@ -13,9 +13,9 @@ public sealed class EmailAddressAttribute : PropertyValidationAttribute
 {
     private readonly string errorMessage;
 
-    public EmailAddressAttribute(string errorMessageResource)
+    public EmailAddressAttribute(string errorMessage)
     {
-        errorMessage = errorMessageResource;
+        this.errorMessage = errorMessage;
     }
 
     public override ValidationRule<T> CreateValidationRule<T>(PropertyInfo property)
