@@ -143,23 +143,23 @@ namespace Elvatra.Common.Lookups
         {
             // The result is observable and tied to this collection, so bound views refresh when
             // the table is reset.
-            return ((IEnumerable<int?>)keys).ObservableSelect(key => this.FindByPrimaryKey(key)).DependentOn((IEnumerable<T>)this);
+            return keys.ObservableSelect(key => this.FindByPrimaryKey(key)).DependentOn((IEnumerable<T>)this);
         }
 
         public IEnumerable<T> SelectByPrimaryKeys(IEnumerable<int> keys)
         {
-            return this.SelectByPrimaryKeys(((IEnumerable<int>)keys).ObservableSelect(key => new int?(key)));
+            return this.SelectByPrimaryKeys(keys.ObservableSelect(key => new int?(key)));
         }
 
         public IEnumerable<T> TrySelectByPrimaryKeys(IEnumerable<int> keys)
         {
-            return this.TrySelectByPrimaryKeys(((IEnumerable<int>)keys).ObservableSelect(key => new int?(key)));
+            return this.TrySelectByPrimaryKeys(keys.ObservableSelect(key => new int?(key)));
         }
 
         public IEnumerable<T> TrySelectByPrimaryKeys(IEnumerable<int?> keys)
         {
             // Keys with no matching row are dropped rather than yielded as null.
-            return ((IEnumerable<int?>)keys).ObservableSelect(key => this.TryFindByPrimaryKey(key)).Where(item => item != null).DependentOn((IEnumerable<T>)this);
+            return keys.ObservableSelect(key => this.TryFindByPrimaryKey(key)).Where(item => item != null).DependentOn((IEnumerable<T>)this);
         }
 
         public void Reset()

@@ -54,8 +54,8 @@ namespace Elvatra.Common.Lookups
             Param.RequireNotNull(writer, "writer");
             Param.RequireNotNull(items, "items");
 
-            ((System.IO.BinaryWriter)writer).Write(this.TypeHash);
-            ((System.IO.BinaryWriter)writer).Write(items.Count);
+            writer.Write(this.TypeHash);
+            writer.Write(items.Count);
             // The foreach casts each item to T, so items of another type throw
             // InvalidCastException part way through writing.
             foreach (T item in items)

@@ -31,7 +31,7 @@ namespace Elvatra.Common.Lookups
         /// <summary>
         /// The cast holds because the constructor always wraps a List.
         /// </summary>
-        internal List<T> UnderlyingList { get { return (List<T>)(object)this.Items; } }
+        internal List<T> UnderlyingList { get { return (List<T>)this.Items; } }
 
         internal void TrimExcess()
         {
@@ -90,7 +90,7 @@ namespace Elvatra.Common.Lookups
 
         public override string ToString()
         {
-            return "LookupItemSubset<" + (typeof(T) + "> Count = " + this.Count);
+            return "LookupItemSubset<" + typeof(T) + "> Count = " + this.Count;
         }
     }
 }
