@@ -22,7 +22,7 @@ public abstract partial class LookupIdToTypeMappingBase
     /// <summary>
     /// Indexed by lookup id, with gaps filled by (null, null), so ids should be small and dense.
     /// </summary>
-    private readonly List<(Type Type, IFactoryInvoker)> types = new List<(Type Type, IFactoryInvoker)>();
+    private readonly List<(Type Type, IFactoryInvoker FactoryInvoker)> types = new List<(Type Type, IFactoryInvoker FactoryInvoker)>();
 
     /// <summary>
     /// Ids must be zero or more and may be registered only once; registering a type grows the list
@@ -68,7 +68,7 @@ public abstract partial class LookupIdToTypeMappingBase
         if (lookupId < 0 || lookupId >= types.Count)
             ThrowNotRegistered(lookupId);
 
-        IFactoryInvoker factoryInvoker = types[lookupId].Item2;
+        IFactoryInvoker factoryInvoker = types[lookupId].FactoryInvoker;
         if (factoryInvoker == null)
             ThrowNotRegistered(lookupId);
 
@@ -84,7 +84,7 @@ public abstract partial class LookupIdToTypeMappingBase
 
         for(int i = 0; i < types.Count; i++)
         {
-            IFactoryInvoker factoryInvoker = types[i].Item2;
+            IFactoryInvoker factoryInvoker = types[i].FactoryInvoker;
             if (factoryInvoker != null)
                 result.Add(i, factoryInvoker.Invoke(i, factory));
         }

@@ -103,11 +103,11 @@ public abstract partial class LookupManagerBase {
         Param.RequireNotNull(stream, nameof(stream));
 
         // Leaves the stream open because the model's data is written after the header.
-        using var r = new ExtendedBinaryWriter(stream, Encoding.UTF8, leaveOpen: true);
+        using var writer = new ExtendedBinaryWriter(stream, Encoding.UTF8, leaveOpen: true);
         
-        ((BinaryWriter)r).Write(LookupManagerBase.MagicBytes);
-        r.Write(this.lastRefreshUtc);
-        r.Write(this.VersionInformation);
+        writer.Write(LookupManagerBase.MagicBytes);
+        writer.Write(this.lastRefreshUtc);
+        writer.Write(this.VersionInformation);
     }
     
     // return true if stream follows
@@ -115,23 +115,23 @@ public abstract partial class LookupManagerBase {
     {
         Param.RequireNotNull(stream, nameof(stream));
 
-        using var r = new ExtendedBinaryReader(stream, Encoding.UTF8, leaveOpen: true);
-        var l = r.ReadInt64();
+        using var reader = new ExtendedBinaryReader(stream, Encoding.UTF8, leaveOpen: true);
+        var magicBytes = reader.ReadInt64();
         
-        if (l != LookupManagerBase.MagicBytes)
+        if (magicBytes != LookupManagerBase.MagicBytes)
         {
-            this.LogDebug($"Saved lookups magic bytes mismatch (saved: {l} expected: {LookupManagerBase.MagicBytes})");
+            this.LogDebug($"Saved lookups magic bytes mismatch (saved: {magicBytes} expected: {LookupManagerBase.MagicBytes})");
             return false;
         }
 
         // Kept only once the version matches, so a rejected cache leaves the refresh time alone.
-        var lastRefreshUtc = r.ReadDateTime();
-        var v = r.ReadString();
+        var lastRefreshUtc = reader.ReadDateTime();
+        var version = reader.ReadString();
         
-        if (v != this.VersionInformation)
+        if (version != this.VersionInformation)
         {
             this.LogDebug("Cached lookups were for a different version" +
-                $" ('{v}' vs '{this.VersionInformation}'), ignoring");
+                $" ('{version}' vs '{this.VersionInformation}'), ignoring");
             return false;
         }
         
@@ -215,10 +215,10 @@ public abstract partial class LookupManagerBase {
             
                 try
                 {
-                    var r = await this.RefreshCoreAsync(options, isSecondRefresh: false)
+                    var result = await this.RefreshCoreAsync(options, isSecondRefresh: false)
                         .ConfigureAwait(true); // return to main thread for continuation
 
-                    newTcs.SetResult(r);
+                    newTcs.SetResult(result);
                 }
                 catch (OperationCanceledException)
                 {
@@ -321,7 +321,7 @@ public abstract partial class LookupManagerBase {
             ? this.LookupModelInstance.CreateForceFullUpdateRequests()
             : this.LookupModelInstance.CreateUpdateRequests();
 
-        var newStartTimerSet = DateTime.UtcNow;
+        var requestStartUtc = DateTime.UtcNow;
 
         // reference so we can mark it as the latest and then overwrite latest with a new instance
         // will still have a reference to the older one until we finish, so easy to check if superceded
@@ -378,7 +378,7 @@ public abstract partial class LookupManagerBase {
         }
 
         // regardless of whether there were updates or not, last refresh time is updated and will be saved to disk
-        this.lastRefreshUtc = newStartTimerSet;
+        this.lastRefreshUtc = requestStartUtc;
 
         // ReSharper disable once InvertIf
         if (this.LookupModelInstance.HasAnyNeedingFullUpdate)
