@@ -98,13 +98,13 @@ public static class EnumUtility
       }
 
       // SingleOrDefault throws if two enum names share this value.
-      var value = enumType.GetTypeInfo()
+      var field = enumType.GetTypeInfo()
          .DeclaredFields
             .Where(fi => fi.IsPublic && fi.IsStatic && Equals(fi.GetValue(null), enumValue))
             .SingleOrDefault();
 
       // A value with no named member, such as an undefined or combined flags value, gives null.
-      return value is not null ? value.GetCustomAttribute<TAttribute>(false) : null;
+      return field is not null ? field.GetCustomAttribute<TAttribute>(false) : null;
    }
 
    // Provides enumeration values to TAttribute dictionary for a given enum value.
@@ -124,7 +124,7 @@ public static class EnumUtility
                .Where(fi => fi.IsPublic && fi.IsStatic)
             .Select(fi => (Value: (TEnum)fi.GetValue(null)!, Attribute: fi.GetCustomAttribute<TAttribute>(false)))
             .Where(i => i.Attribute is not null)
-            .ToDictionary(fi => fi.Value, fi => fi.Attribute!);
+            .ToDictionary(i => i.Value, i => i.Attribute!);
       }
 
       /// <summary>
@@ -193,7 +193,7 @@ public static class EnumUtility
       /// If two names share a value, Enum.GetValues lists it twice, so the values are made distinct
       /// first and the value gets the one name Enum.ToString gives it.
       /// </summary>
-      private static readonly Dictionary<TEnum, string> stringsByEnumValue = GetValues<TEnum>().Distinct().ToDictionary(fi => fi, fi => fi.ToString());
+      private static readonly Dictionary<TEnum, string> stringsByEnumValue = GetValues<TEnum>().Distinct().ToDictionary(value => value, value => value.ToString());
    }
 
    /// <summary>
